@@ -1,0 +1,8 @@
+namespace SysaDex.Modulo.MonitorRed;
+
+internal enum TonoDato
+{
+    Normal,
+    Bien,
+    Aviso,
+}

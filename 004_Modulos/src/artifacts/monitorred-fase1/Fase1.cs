@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using SysaDex.Gui.Nucleo;
+
+namespace SysaDex.Modulo.MonitorRed {
+	internal sealed record DatoFicha
+	{
+		public DatoFicha(string Etiqueta, string Valor, TonoDato Tono = TonoDato.Normal, bool Mono = false, string? Tooltip = null)
+		{
+			this.Etiqueta = Etiqueta;
+			this.Valor = Valor;
+			this.Tono = Tono;
+			this.Mono = Mono;
+			this.Tooltip = Tooltip;
+		}
+
+		public string Etiqueta { get; init; }
+
+		public string Valor { get; init; }
+
+		public TonoDato Tono { get; init; }
+
+		public bool Mono { get; init; }
+
+		public string? Tooltip { get; init; }
+}
+
+internal sealed record GrupoFicha(string Titulo, IReadOnlyList<DatoFicha> Datos);
+
+internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyList<GrupoFicha> Grupos, string Cierre)
+{
+    /// <summary>El texto para un dato que el agente todavía no reporta.</summary>
+    internal const string SinReporte = "sin reporte del agente todavía";
+
+    /// <summary>El de firmas lee distinto cuando todavía no hay versión.</summary>
+    internal const string FirmasNoDisponibles = "aún no disponible";
+
+    internal const string NotaFirmas = "Aún no disponible: la versión de firmas (el agente todavía no la reporta).";
+
+    /// <summary>
+    /// La versión de firmas, con la de reglas al lado cuando el agente la reporta.
+    /// </summary>
+    internal static string TextoFirmas(DetalleEquipoActualizado? d)
+    {
+        if (d is null) return "cargando…";
+        if (d.VersionFirmas is not int firmas) return Mayuscula(FirmasNoDisponibles);
+
+        // 0 no es "ninguna... todavía", o sea que no le copio el "aún no disponible" que lleva
+        // lo otro: es "no hay", y además definitiva hasta que alguien ponga firmas.
+        string texto = firmas == 0
+            ? "Ninguna instalada"
+            : "v" + firmas.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (d.VersionReglas is int reglas)
+        {
+            texto += reglas == 0
+                ? " · reglas: ninguna"
+                : " · reglas v" + reglas.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+        return texto;
+    }
+
+    /// <summary>
+    /// La versión del agente, con la vigente al lado cuando quedó atrás.
+    /// </summary>
+    internal static string TextoAgente(DetalleEquipoActualizado? d)
+    {
+        if (d is null) return "cargando…";
+        string? v = d.VersionAgente;
+        if (string.IsNullOrEmpty(v)) return Mayuscula(SinReporte);
+        if (!AgenteDesactualizado(d)) return "v" + v;
+        return $"v{v} (hay una más nueva: v{d.VersionVigente})";
+    }
+
+    /// <summary>
+    /// Solo si las DOS versiones son numéricas se pueden llamar "más nueva" o "más vieja".
+    /// Con una que no se parse no está desactualizado.
+    /// </summary>
+    internal static bool AgenteDesactualizado(DetalleEquipoActualizado? d)
+    {
+        if (d?.VersionAgente is not { } v) return false;
+        if (d.VersionVigente is not { } vigente) return false;
+        static (int A, int B, int C)? Partes(string x)
+        {
+            var p = x.Split('.');
+            return p.Length == 3
+                && int.TryParse(p[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int a)
+                && int.TryParse(p[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int b)
+                && int.TryParse(p[2], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int c)
+                ? (a, b, c) : null;
+        }
+        (int A, int B, int C)? Revisada = Partes(v), rev = Partes(vigente);
+        return Revisada is not null && rev is not null && Revisada.Value.CompareTo(rev.Value) < 0;
+    }
+
+    /// <summary>
+    /// Una identificación larga se acorta a sus 8 primeros y 4 últimos caracteres.
+    /// </summary>
+    internal static string Abreviar(string id)
+        => id.Length <= 16 ? id : id[..8] + "…" + id[^4..];
+
+    /// <summary>La inicial en mayúscula, según la cultura española.</summary>
+    private static string Mayuscula(string s)
+        => s.Length == 0 ? s
+            : char.ToUpper(s[0], Es) + s[1..];
+
+    private static readonly CultureInfo Es = CultureInfo.GetCultureInfo("es-CO");
+
+    private static class Mod
+    {
+        internal static string HaceCuanto(DateTime utc, DateTime ahoraUtc)
+            => ModuloMonitorRed.HaceCuanto(utc, ahoraUtc);
+    }
+
+}
+}

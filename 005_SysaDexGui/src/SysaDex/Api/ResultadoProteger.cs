@@ -1,0 +1,10 @@
+namespace SysaDex.Gui.Api;
+
+/// <summary>Resultado de una petición de protección.</summary>
+public enum ResultadoProteger
+{
+    NoAplica,
+    Rechazado,
+    Protegido,
+    Fallo,
+}
