@@ -8,17 +8,6 @@ namespace SysaDex.Gui.Nucleo;
 /// Bus de eventos en proceso: Publish/Subscribe por tipo de evento. Un `lock` simple protege la lista de
 /// suscriptores; cada publicación entrega a una copia de la lista tomada bajo el candado.
 /// </summary>
-public interface IBusDeEventos
-{
-    /// <summary>Cada error atrapado al invocar un suscriptor (aislamiento por invocación: el resto sigue recibiendo).</summary>
-    public event System.Action<System.Type, System.Exception>? ErrorEnSuscriptor;
-
-    IDisposable Suscribir<T>(Action<T> manejador);
-
-    /// <summary>Entrega a cada suscriptor por separado: uno que revienta no impide al resto recibir el evento.</summary>
-    void Publicar<T>(T evento);
-}
-
 public sealed class BusDeEventos : IBusDeEventos
 {
     private readonly object _candado = new();

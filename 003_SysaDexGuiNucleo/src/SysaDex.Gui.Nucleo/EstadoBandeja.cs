@@ -12,24 +12,6 @@ public enum IconoBandeja
     SinServicio,
 }
 
-/// <summary>Qué debe pasar con la ventana cuando el usuario la cierra con la X.</summary>
-public enum AccionAlCerrar
-{
-    Ocultar,
-    Cerrar,
-}
-
-/// <summary>Elementos del menú; los separadores no tienen id y llevan <see cref="ElementoMenuBandeja.Texto"/> vacío.</summary>
-public enum IdMenuBandeja
-{
-    Abrir,
-    Estado,
-    EscanearCarpeta,
-    AbrirCuarentena,
-    SeguirEnBandeja,
-    Salir,
-}
-
 /// <summary>
 /// Un elemento del menú, en datos y no en tipos de la GUI, para poder comprobarlo sin arrancar WPF.
 /// Un elemento con <see cref="Id"/> nulo y <see cref="Texto"/> vacío es un separador.
@@ -55,7 +37,7 @@ public static class EstadoBandeja
     {
         if (!agenteConectado) return IconoBandeja.SinServicio;
         if (proteccionDesactivada) return IconoBandeja.Pausado;
-        return escudo is EstadoEscudo.Activado or EstadoEscudo.ActivadoConDeteccionesResueltas
+        return escudo is EstadoEscudo.Amenaza or EstadoEscudo.Advertencia
             ? IconoBandeja.Alerta
             : IconoBandeja.Protegido;
     }
@@ -92,7 +74,7 @@ public static class EstadoBandeja
     public static string Tooltip(IconoBandeja icono, AvanceEscaneo? avance)
     {
         if (avance is null || !avance.EnCurso) return Tooltip(icono);
-        if (avance.Fase == FaseEscaneo.Contando) return "SysaDex — Escaneo: contando archivos…";
+        if (avance.Fase == FaseEscaneoManual.Contando) return "SysaDex — Escaneo: contando archivos…";
         if (!avance.TotalConocido)
         {
             // Sin total conocido, "0 de 0" sería ilegible: se muestran solo los revisados, en singular o plural.

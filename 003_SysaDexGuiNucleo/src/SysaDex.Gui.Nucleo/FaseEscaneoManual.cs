@@ -3,4 +3,4 @@ namespace SysaDex.Gui.Nucleo;
 /// <summary>
 /// Las fases de un escaneo manual.
 /// </summary>
-public enum FaseEscaneoManual { Contando, Escaneando, Terminado, Cancelado }
+public enum FaseEscaneoManual { Ninguno, Contando, Escaneando, Terminado, Cancelado }

@@ -6,11 +6,6 @@ namespace SysaDex.Gui.Nucleo;
 public enum EstadoEscudo { Ok, Advertencia, Amenaza, Desconocido }
 
 /// <summary>
-/// El icono que muestra el área de notificación.
-/// </summary>
-public enum IconoBandeja { Protegido, Alerta, Pausado, SinServicio }
-
-/// <summary>
 /// El mando Inicio al arrancar Windows: lo que este equipo recuerda de la última vez que se
 /// registró y si Windows lo deshabilitó en Administrador de tareas → Inicio.
 /// </summary>

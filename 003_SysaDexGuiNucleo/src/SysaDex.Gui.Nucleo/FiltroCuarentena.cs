@@ -117,7 +117,7 @@ public static class FiltroCuarentena
 
         return criterio.Orden switch
         {
-            OrdenCuarentena.Gravedad =>
+            OrdenCuarentena.GravedadDescendente =>
                 visibles
                     .OrderByDescending(i => Rango(i.NivelGravedad))
                     .ThenByDescending(i => i.FechaDeteccion)

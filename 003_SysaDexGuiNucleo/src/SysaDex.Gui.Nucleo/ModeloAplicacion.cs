@@ -25,7 +25,7 @@ public sealed record AvanceEscaneo(
     long                Avisos        = 0,
     long                Frenadas      = 0)
 {
-    public bool EnCurso => Fase is FaseEscaneoManual.Comenzando or FaseEscaneoManual.Recorriendo;
+    public bool EnCurso => Fase is FaseEscaneoManual.Contando or FaseEscaneoManual.Escaneando;
 }
 
 public sealed record SolicitarCancelarEscaneo;

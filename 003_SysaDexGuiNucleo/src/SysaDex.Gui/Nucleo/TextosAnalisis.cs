@@ -1,4 +1,3 @@
-using SysaDex.Ipc;
 
 namespace SysaDex.Gui.Nucleo;
 

@@ -4,9 +4,6 @@ using System.Reflection;
 
 namespace SysaDex.Gui.Nucleo;
 
-/// <summary>Tipo de fragmento de un documento legal: títulos, viñetas y párrafos.</summary>
-public enum TipoBloqueLegal { Seccion, Subseccion, Vineta, Parrafo }
-
 /// <summary>Un fragmento del documento legal ya estructurado.</summary>
 public sealed record BloqueLegal(TipoBloqueLegal Tipo, string Texto);
 

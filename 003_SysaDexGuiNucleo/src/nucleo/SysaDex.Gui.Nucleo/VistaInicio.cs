@@ -1,4 +1,3 @@
-using SysaDex.Gui.Compartido.Servidor;
 
 namespace SysaDex.Gui.Nucleo;
 

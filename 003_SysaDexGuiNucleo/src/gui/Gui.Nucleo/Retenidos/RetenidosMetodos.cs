@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using SysaDex.Gui;
-using SysaDex.Gui.Componentes;
 
 namespace SysaDex.Gui.Nucleo;
 
