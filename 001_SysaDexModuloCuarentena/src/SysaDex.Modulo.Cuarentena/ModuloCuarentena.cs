@@ -60,7 +60,7 @@ public sealed class ModuloCuarentena : IModulo
         CheckBox casillaTodo = null!;
         Button botonRestaurarSel = null!, botonEliminarSel = null!;
         TextBlock ayudaLote = null!;          // Avisa del límite del servidor
-        CriterioCuarentena criterio = new("", null, null, OrdenCuarentena.MasGrave);
+        CriterioCuarentena criterio = new("", null, null, OrdenCuarentena.GravedadDescendente);
         string? seleccionadoId = null;
         string? fichaAbiertaId = null;
         StackPanel vistaFicha = null!;        // El archivo elegido a pantalla completa
@@ -470,8 +470,8 @@ public sealed class ModuloCuarentena : IModulo
             // El archivo abierto se repinta igual que el resto de la pantalla.
             if (fichaAbiertaId != null) AbrirFicha();
 
-            MarcarOrden(botonOrdenGravedad, "Gravedad", criterio.Orden == OrdenCuarentena.MasGrave);
-            MarcarOrden(botonOrdenFecha, "Fecha", criterio.Orden == OrdenCuarentena.MasNuevos);
+            MarcarOrden(botonOrdenGravedad, "Gravedad", criterio.Orden == OrdenCuarentena.GravedadDescendente);
+            MarcarOrden(botonOrdenFecha, "Fecha", criterio.Orden == OrdenCuarentena.FechaDescendente);
         }
 
         // Borrar un filtro suelto sin tener que volver a abrir el desplegable.
@@ -509,8 +509,8 @@ public sealed class ModuloCuarentena : IModulo
             criterio = criterio with { Gravedad = null, Dias = null };
             SincronizarFiltros(); pagina = 1; Refrescar();
         };
-        botonOrdenGravedad.Click += (_, _) => { criterio = criterio with { Orden = OrdenCuarentena.MasGrave }; pagina = 1; Refrescar(); };
-        botonOrdenFecha.Click += (_, _) => { criterio = criterio with { Orden = OrdenCuarentena.MasNuevos }; pagina = 1; Refrescar(); };
+        botonOrdenGravedad.Click += (_, _) => { criterio = criterio with { Orden = OrdenCuarentena.GravedadDescendente }; pagina = 1; Refrescar(); };
+        botonOrdenFecha.Click += (_, _) => { criterio = criterio with { Orden = OrdenCuarentena.FechaDescendente }; pagina = 1; Refrescar(); };
 
         bus.Suscribir<CuarentenaActualizada>(e =>
             rejilla.Dispatcher.Invoke(delegate

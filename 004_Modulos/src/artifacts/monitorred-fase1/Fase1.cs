@@ -39,6 +39,85 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
     internal const string NotaFirmas = "Aún no disponible: la versión de firmas (el agente todavía no la reporta).";
 
     /// <summary>
+    /// La ficha completa de un equipo: lo que trae la lista junto con el detalle que
+    /// reporta su agente. El detalle llega aparte: mientras falte, sus datos dicen "cargando…".
+    /// </summary>
+    internal static FichaEquipo Construir(EquipoRed equipo, DetalleEquipoActualizado? detalle, DateTime ahoraUtc)
+    {
+        // Un dato que reporta el agente: "cargando…" sin detalle, "sin reporte" si no vino.
+        DatoFicha DelAgente(string etiqueta, Func<DetalleEquipoActualizado, string?> valor, bool mono = false)
+        {
+            if (detalle is null) return new DatoFicha(etiqueta, "cargando…");
+            string? v = valor(detalle);
+            return string.IsNullOrEmpty(v)
+                ? new DatoFicha(etiqueta, Mayuscula(SinReporte))
+                : new DatoFicha(etiqueta, v, Mono: mono);
+        }
+
+        DatoFicha proteccion = detalle switch
+        {
+            null => new DatoFicha("Protección", "cargando…"),
+            { ProteccionActiva: true } => new DatoFicha("Protección", "Activa", TonoDato.Bien),
+            { ProteccionActiva: false, ProteccionDesactivadaHasta: DateTime hasta } when hasta > ahoraUtc
+                => new DatoFicha("Protección", "Desactivada hasta el " + hasta.ToLocalTime().ToString("d MMM, HH:mm", Es), TonoDato.Aviso),
+            { ProteccionActiva: false } => new DatoFicha("Protección", "Desactivada", TonoDato.Aviso),
+            _ => new DatoFicha("Protección", Mayuscula(SinReporte)),
+        };
+        var agente = new DatoFicha("Versión del agente", TextoAgente(detalle),
+            AgenteDesactualizado(detalle) ? TonoDato.Aviso : TonoDato.Normal);
+        var contacto = new DatoFicha("Último contacto", Mod.HaceCuanto(equipo.UltimaConexion, ahoraUtc));
+
+        var resumen = new[]
+        {
+            proteccion,
+            agente,
+            contacto,
+            new DatoFicha("Incidentes (30 días)", detalle is null
+                ? "cargando…"
+                : detalle.Incidentes30d.ToString(CultureInfo.InvariantCulture)),
+        };
+
+        var grupos = new[]
+        {
+            new GrupoFicha("Equipo", new[]
+            {
+                new DatoFicha("Nombre", equipo.NombrePc),
+                new DatoFicha("Rol", equipo.Rol == "Principal" ? "Principal" : "Estación"),
+                new DatoFicha("Sistema", string.IsNullOrEmpty(equipo.SoVersion) ? Mayuscula(SinReporte) : equipo.SoVersion),
+                new DatoFicha("Identificador", Abreviar(equipo.Hwid), Mono: true, Tooltip: equipo.Hwid),
+                new DatoFicha("Vinculado", detalle is null ? "cargando…"
+                    : detalle.VinculadoEn is DateTime vinculado ? vinculado.ToLocalTime().ToString("d MMM yyyy", Es) : "—"),
+            }),
+            new GrupoFicha("Protección", new[]
+            {
+                proteccion,
+                DelAgente("Último escaneo", d => d.UltimoEscaneo is DateTime e ? Mod.HaceCuanto(e, ahoraUtc) : null),
+                new DatoFicha("Firmas", TextoFirmas(detalle), detalle?.VersionFirmas == 0 ? TonoDato.Aviso : TonoDato.Normal),
+                agente,
+            }),
+            new GrupoFicha("Red", new[]
+            {
+                DelAgente("IP local", d => d.IpLocal, mono: true),
+                DelAgente("IP pública", d => d.IpPublica, mono: true),
+                DelAgente("MAC", d => d.Mac, mono: true),
+                contacto,
+            }),
+        };
+
+        // El pie dice de cuándo son los datos del agente y por qué falta lo que falta.
+        var cierre = new List<string>();
+        if (detalle?.EstadoReportadoEn is DateTime reportado)
+        {
+            cierre.Add("Último reporte del agente: " + Mod.HaceCuanto(reportado, ahoraUtc) + ".");
+        }
+        if (detalle is not null && detalle.VersionFirmas is null)
+        {
+            cierre.Add(NotaFirmas);
+        }
+        return new FichaEquipo(resumen, grupos, string.Join(" ", cierre));
+    }
+
+    /// <summary>
     /// La versión de firmas, con la de reglas al lado cuando el agente la reporta.
     /// </summary>
     internal static string TextoFirmas(DetalleEquipoActualizado? d)
