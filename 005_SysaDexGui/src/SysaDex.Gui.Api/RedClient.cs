@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -117,17 +118,17 @@ public sealed class RedClient : IDisposable
             var r = await _http.GetFromJsonAsync<RespuestaDetalle>(RutaEquipo(hwid), ct)
                 .ConfigureAwait(false);
             if (r is null)
-                return new DetalleEquipoActualizado(null, "No se pudieron consultar los datos de este equipo.");
-            return new DetalleEquipoActualizado(new DetalleEquipoRed(
-                r.VinculadoEn, r.ProteccionDesactivadaHasta, r.Incidentes30d, r.VersionAgente,
+                return new DetalleEquipoActualizado(hwid, null, null, 0, "No se pudieron consultar los datos de este equipo.");
+            return new DetalleEquipoActualizado(hwid,
+                r.VinculadoEn, r.ProteccionDesactivadaHasta, r.Incidentes30d, null, r.VersionAgente,
                 r.ProteccionActiva, r.UltimoEscaneo,
                 r.IpPrivada, r.IpPublica, r.MacAddress, r.EstadoReportadoEn,
-                r.VersionFirmas, r.VersionReglas, r.VersionVigente), null);
+                r.VersionFirmas, r.VersionReglas, r.VersionVigente);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             Registro.Escribir($"RedClient: no se pudo consultar el detalle del equipo {hwid}: {ex.Message}");
-            return new DetalleEquipoActualizado(null,
+            return new DetalleEquipoActualizado(hwid, null, null, 0,
                 "No se pudieron consultar los datos de este equipo. Revisa tu conexión.");
         }
     }

@@ -593,7 +593,7 @@ public partial class MainWindow : Window, IDisposable
             case IdMenuBandeja.Abrir:
                 Application.Current?.Dispatcher.Invoke(MostrarDesdeBandeja);
                 return;
-            case IdMenuBandeja.VerCuarentena:
+            case IdMenuBandeja.AbrirCuarentena:
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
                     MostrarDesdeBandeja();
@@ -603,7 +603,7 @@ public partial class MainWindow : Window, IDisposable
             case IdMenuBandeja.EscanearCarpeta:
                 Application.Current?.Dispatcher.Invoke(EscanearDesdeBandeja);
                 return;
-            case IdMenuBandeja.CambiarAlCerrar:
+            case IdMenuBandeja.SeguirEnBandeja:
                 _preferenciasBandeja.AlCerrar = _preferenciasBandeja.AlCerrar == AlCerrarVentana.SeguirEnBandeja
                     ? AlCerrarVentana.Salir
                     : AlCerrarVentana.SeguirEnBandeja;
@@ -668,7 +668,7 @@ public partial class MainWindow : Window, IDisposable
         {
             return;
         }
-        if (EstadoBandeja.AlCerrar(_preferenciasBandeja.AlCerrar, saliendo) != AccionAlCerrar.Esconder)
+        if (EstadoBandeja.AlCerrar(_preferenciasBandeja.AlCerrar, saliendo) != AccionAlCerrar.Ocultar)
         {
             return;
         }
@@ -1071,14 +1071,14 @@ public partial class MainWindow : Window, IDisposable
             case AccionAviso.AbrirActualizaciones:
                 IrAModulo("configuracion", "Actualizaciones");
                 return;
-            case AccionAviso.AbrirSuscripcion:
+            case AccionAviso.VerPlan:
                 IrAModulo("configuracion", "Suscripción");
                 return;
-            case AccionAviso.AbrirSolicitudes:
-            case AccionAviso.AbrirEquipos:
+            case AccionAviso.VerSolicitudes:
+            case AccionAviso.VerEquipos:
                 IrAModulo("monitor_red");
                 return;
-            case AccionAviso.AbrirCuenta:
+            case AccionAviso.VerSeguridad:
                 IrAModulo("configuracion", "Cuenta y seguridad");
                 return;
             default:
@@ -1166,7 +1166,7 @@ public partial class MainWindow : Window, IDisposable
             (titulo, mensaje, salioBien) =>
             {
                 DialogoSysaDex.Confirmar(this, titulo, mensaje, "Entendido", "Cerrar",
-                    salioBien ? TipoDialogo.Exito : TipoDialogo.Error);
+                    salioBien ? TipoDialogo.Exito : TipoDialogo.Aviso);
             },
             null,
             90,
@@ -1319,7 +1319,7 @@ public partial class MainWindow : Window, IDisposable
             Dispatcher.BeginInvoke(new Action(AbrirRecorrido), DispatcherPriority.ApplicationIdle);
             return;
         }
-        if (decision == RecorridoBienvenida.Decision.DarPorVisto)
+        if (decision == RecorridoBienvenida.Decision.MarcarSinMostrar)
         {
             MarcaRecorrido.Marcar();
         }
@@ -1352,12 +1352,33 @@ public partial class MainWindow : Window, IDisposable
     {
         return objetivo switch
         {
-            RecorridoBienvenida.Objetivo.EntradaMenu => Menu.Items.OfType<ListBoxItem>()
+            RecorridoBienvenida.Objetivo.Menu => Menu.Items.OfType<ListBoxItem>()
                 .FirstOrDefault(i => i.Tag is ModuloCargado { Manifiesto: { } manifiesto } && manifiesto.Id == idModulo),
             RecorridoBienvenida.Objetivo.Escudo => Descendiente<EscudoGrande>(Contenido),
-            RecorridoBienvenida.Objetivo.Pastilla => PastillaCaja.IsVisible ? PastillaCaja : null,
+            RecorridoBienvenida.Objetivo.Estado => PastillaCaja.IsVisible ? PastillaCaja : null,
             _ => null,
         };
+    }
+
+    /// <summary>El primer elemento de tipo <typeparamref name="T"/> bajo <paramref name="raiz"/> en el árbol visual, a lo ancho.</summary>
+    private static T? Descendiente<T>(DependencyObject raiz) where T : FrameworkElement
+    {
+        var pendientes = new Queue<DependencyObject>();
+        pendientes.Enqueue(raiz);
+        while (pendientes.Count > 0)
+        {
+            var actual = pendientes.Dequeue();
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(actual); i++)
+            {
+                var hijo = VisualTreeHelper.GetChild(actual, i);
+                if (hijo is T encontrado)
+                {
+                    return encontrado;
+                }
+                pendientes.Enqueue(hijo);
+            }
+        }
+        return null;
     }
 
     private void IniciarSuscripcion(Uri urlBackend)
@@ -1479,8 +1500,8 @@ public partial class MainWindow : Window, IDisposable
         {
             pastilla = _ultimoEstadoCuenta?.Estado switch
             {
-                EstadoEscudo.Protegido => ("Protegido", "Brocha.Exito", "Color.Pildora.Exito"),
-                EstadoEscudo.Atencion => ("Atención", "Brocha.Advertencia", "Color.Pildora.Advertencia"),
+                EstadoEscudo.Ok => ("Protegido", "Brocha.Exito", "Color.Pildora.Exito"),
+                EstadoEscudo.Advertencia => ("Atención", "Brocha.Advertencia", "Color.Pildora.Advertencia"),
                 EstadoEscudo.Amenaza => ("Amenaza activa", "Brocha.Amenaza", "Color.Pildora.Amenaza"),
                 _ => null,
             };
@@ -1668,7 +1689,7 @@ public partial class MainWindow : Window, IDisposable
             return;
         }
         await EjecutarOrdenActualizacionAsync(
-            activar ? OrdenActualizacion.ActivarAutomatica : OrdenActualizacion.DesactivarAutomatica,
+            activar ? OrdenActualizacion.AutomaticaSi : OrdenActualizacion.AutomaticaNo,
             activar ? "Actualización automática activada." : "Actualización automática desactivada.");
     }
 

@@ -78,9 +78,9 @@ public partial class ReauthDialog : Window
             case SiguientePasoReauth.PedirCodigoCorreo:
                 // Cuenta sin TOTP: la única prueba disponible es el código por correo.
                 var envio = await _reauth.PedirCodigoPorCorreoAsync(_accion);
-                if (!envio.OK)
+                if (!envio.Enviado)
                 {
-                    MostrarError(envio.Mensaje ?? "No se pudo enviar el código.");
+                    MostrarError(envio.Motivo ?? "No se pudo enviar el código.");
                     return;
                 }
                 TextoInstruccion.Text = "Te enviamos un código a tu correo. Ingrésalo aquí.";
@@ -118,7 +118,7 @@ public partial class ReauthDialog : Window
 
         var v = await _reauth.ConfirmarAsync(_accion, totp, correo);
 
-        if (v.Paso == SiguientePasoReauth.Listo)
+        if (v.Paso == SiguientePasoReauth.NingunoExitoso)
         {
             ReauthTokenObtenido = v.ReauthToken;
             DialogResult = true;
@@ -134,9 +134,9 @@ public partial class ReauthDialog : Window
             // Automáticamente mandamos el código por correo: el usuario ya estará
             // en la app buscándolo; no tiene que hacer otro clic.
             var envio = await _reauth.PedirCodigoPorCorreoAsync(_accion);
-            if (!envio.OK)
+            if (!envio.Enviado)
             {
-                MostrarError(envio.Mensaje ?? "No se pudo enviar el código.");
+                MostrarError(envio.Motivo ?? "No se pudo enviar el código.");
                 BotonConfirmar.IsEnabled = true;
                 return;
             }

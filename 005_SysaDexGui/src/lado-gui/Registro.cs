@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace SysaDex.Gui;
 
 /// <summary>

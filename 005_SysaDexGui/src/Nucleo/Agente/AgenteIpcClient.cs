@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
@@ -139,9 +140,9 @@ public sealed class AgenteIpcClient
             var (desc, tot, miliseg) = ProgresoValido(r.Descargados, r.Total, r.Ms);
             var actual = new ActualizacionProgramaIpc(
                 Version: version,
-                Auto: r.Auto ?? true,
+                Automatica: r.Auto ?? true,
                 Estado: estado,
-                Disponible: disponible,
+                VersionDisponible: disponible,
                 Notas: RecortarTexto(r.Notas),
                 Motivo: RecortarTexto(r.Motivo),
                 Ultima: ultimo,
@@ -149,7 +150,7 @@ public sealed class AgenteIpcClient
                 UltimaMotivo: RecortarTexto(r.UltimaMotivo),
                 Descargados: desc,
                 Total: tot,
-                Ms: miliseg,
+                MsDescarga: miliseg,
                 Comprobada: ComprobadaValida(r.Comprobada, DateTimeOffset.UtcNow));
             return new ResultadoActualizacionPrograma(true, actual, null);
         }
@@ -817,7 +818,7 @@ public sealed class AgenteIpcClient
         var fase = a.Fase switch
         {
             "contando" => FaseEscaneoManual.Contando,
-            "escaneando" => FaseEscaneoManual.Revisando,
+            "escaneando" => FaseEscaneoManual.Escaneando,
             "terminado" => FaseEscaneoManual.Terminado,
             "cancelado" => FaseEscaneoManual.Cancelado,
             _ => (FaseEscaneoManual?)null,

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using SysaDex.Gui.Nucleo;

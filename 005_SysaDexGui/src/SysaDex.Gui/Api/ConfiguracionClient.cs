@@ -41,7 +41,7 @@ public sealed class ConfiguracionClient : IDisposable
                 return new ConfiguracionActualizada("", "", exclusiones, "No se pudieron consultar las políticas reales.");
             }
             RespuestaPoliticas? politicas = await resp.Content.ReadFromJsonAsync<RespuestaPoliticas>(ct).ConfigureAwait(false);
-            return new ConfiguracionActualizada(politicas?.ModoOperacion ?? "", politicas?.NivelHeuristico ?? "", exclusiones);
+            return new ConfiguracionActualizada(politicas?.ModoOperacion ?? "", politicas?.NivelHeuristico ?? "", exclusiones, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {

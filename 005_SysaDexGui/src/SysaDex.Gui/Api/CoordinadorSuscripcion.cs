@@ -53,8 +53,8 @@ internal sealed class CoordinadorSuscripcion : IDisposable
         _esperar = esperar ?? Task.Delay;
         _confirmarCambio = confirmarCambio ?? ((texto, _) => confirmar(texto));
 
-        _bus.Suscribir<SolicitarEstadoSuscripcion>(_ => _ = ActualizarAsync());
-        _bus.Suscribir<SolicitarEmpezarPrueba>(_ => _ = EmpezarPruebaAsync());
+        _bus.Suscribir<SolicitarEstadoSuscripcion>(e => _ = ActualizarAsync());
+        _bus.Suscribir<SolicitarEmpezarPrueba>(e => _ = EmpezarPruebaAsync());
         _bus.Suscribir<SolicitarPagarPlan>(e => _ = PagarAsync(e.PlanId, e.Periodo));
         _bus.Suscribir<SolicitarCobroAutomatico>(e => _ = CambiarCobroAsync(e.Activar));
         _bus.Suscribir<SolicitarPortalPagos>(e => _ = AbrirPortalAsync(e.Destino));
@@ -128,7 +128,7 @@ internal sealed class CoordinadorSuscripcion : IDisposable
     /// verificación y, si el cambio se aceptó, se espera a que la cuenta lo refleje.</summary>
     public async Task CambiarCobroAsync(bool activar)
     {
-        if (Ultima is null || !TextosSuscripcion.Cobro(Ultima).Posible)
+        if (Ultima is null || !TextosSuscripcion.Cobro(Ultima).Visible)
         {
             _bus.Publicar(new AccionSuscripcionCompletada(false, "El cobro automático no se puede cambiar en este momento."));
             await ActualizarAsync().ConfigureAwait(true);

@@ -263,17 +263,17 @@ public sealed class PanelClient : IDisposable
             var total = cuarentena?.Total ?? pendientes.Count;
 
             var estado = pendientes.Any(r => r.NivelGravedad is "Critico" or "Alto")
-                ? EstadoEscudo.AmenazasActivas
+                ? EstadoEscudo.Amenaza
                 : pendientes.Count > 0
-                    ? EstadoEscudo.AccionNecesaria
-                    : EstadoEscudo.Protegida;
+                    ? EstadoEscudo.Advertencia
+                    : EstadoEscudo.Ok;
 
             return new EstadoCuentaActualizado(estado, enCuarentena, total, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"PanelClient: no se pudo calcular el estado real: {ex.Message}");
-            return new EstadoCuentaActualizado(EstadoEscudo.Trabajando, 0, 0,
+            return new EstadoCuentaActualizado(EstadoEscudo.Desconocido, 0, 0,
                 "No se pudo consultar el estado real. Revisa tu conexión.");
         }
     }

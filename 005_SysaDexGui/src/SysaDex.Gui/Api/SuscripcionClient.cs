@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using SysaDex.Gui.Nucleo;
@@ -322,6 +323,48 @@ public sealed class SuscripcionClient : IDisposable
         {
             Registro.Escribir("SuscripcionClient: fallo de red al cambiar el plan: " + ex.Message);
             return (false, null, "No se pudo confirmar el cambio. Revisa tu suscripción en unos minutos antes de intentarlo de nuevo.");
+        }
+    }
+
+    /// <summary>
+    /// Pregunta al servidor qué supondría un cambio de plan sin hacerlo: el tipo (subida, bajada,
+    /// anular_bajada…), su texto, el cobro aproximado de hoy y si se termina en el portal (PayPal).
+    /// Devuelve la vista, o null y el texto del fallo.
+    /// </summary>
+    /// <param name="plan">Plan al que se pasa. Vacío = mantener el actual.</param>
+    /// <param name="periodo">"mensual" o "anual". Vacío = mantener el periodo actual.</param>
+    /// <param name="equipos">equipos totales a comprar. 0 = mantener los actuales.</param>
+    /// <param name="ct">Cancelación.</param>
+    public async Task<(VistaCambioPlan? Vista, string Mensaje)> PrevisualizarCambioAsync(
+        string plan, string periodo, int equipos, CancellationToken ct = default)
+    {
+        if (!PeticionCambioValida(plan, periodo, equipos))
+        {
+            return (null, "Elige un plan, un periodo y un número de equipos válidos.");
+        }
+
+        try
+        {
+            using HttpResponseMessage resp = await _http
+                .PostAsJsonAsync("/account/subscription/change-plan/preview", new PeticionCambio { Plan = plan, Periodo = periodo, Equipos = equipos }, ct)
+                .ConfigureAwait(false);
+            if (!resp.IsSuccessStatusCode)
+            {
+                return (null, await MensajeAsync(resp, "No se pudo calcular el cambio de plan.", ct).ConfigureAwait(false));
+            }
+
+            RespuestaCambio? datos = await resp.Content.ReadFromJsonAsync<RespuestaCambio>(ct).ConfigureAwait(false);
+            if (datos is null || datos.Tipo.Length == 0)
+            {
+                return (null, "El servidor no devolvió el cambio de plan.");
+            }
+
+            return (new VistaCambioPlan(Limpiar(datos.Tipo, 40), Limpiar(datos.Mensaje, 400), datos.EstimadoAhoraUsd, datos.PayPal), "");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+        {
+            Registro.Escribir("SuscripcionClient: fallo de red al previsualizar el cambio de plan: " + ex.Message);
+            return (null, "No se pudo conectar con el servidor.");
         }
     }
 

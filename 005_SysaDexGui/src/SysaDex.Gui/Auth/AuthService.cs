@@ -20,3 +20,20 @@ public sealed record ResultadoRecuperacion(PasoRecuperacion Paso, string? Mensaj
 
 /// <summary>Resultado de pedir o validar los tokens de verificación de correo.</summary>
 public sealed record ResultadoVerificacion(bool Exito, string? Mensaje);
+
+/// <summary>
+/// Resultado de un intento de inicio de sesión: con éxito trae los tokens; si no, el código y el
+/// mensaje del servidor, si falta el segundo factor de la app autenticadora
+/// (<see cref="RequiereCodigoMfa"/>) o si el servidor mandó un código por correo
+/// (<see cref="CodigoCorreo"/>).
+/// </summary>
+public sealed record ResultadoLogin(
+    bool Exito, string? Codigo, string? Mensaje, string? AccessToken, string? RefreshToken, long ExpiraEnSegundos,
+    bool RequiereCodigoMfa = false, CodigoDeCorreo? CodigoCorreo = null);
+
+/// <summary>
+/// «Confirma que eres tú»: el servidor aceptó la contraseña y envió un código de 6 dígitos al
+/// correo (enmascarado), que vence en <see cref="VenceEnSegundos"/> y se puede volver a pedir
+/// pasados <see cref="ReenvioEnSegundos"/>.
+/// </summary>
+public sealed record CodigoDeCorreo(string Correo, int VenceEnSegundos, int ReenvioEnSegundos);

@@ -138,8 +138,8 @@ internal sealed class TarjetaPlanLateral : Button
         _linea.Visibility = linea.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         _linea.SetResourceReference(TextBlock.ForegroundProperty, toneLinea switch
         {
-            TextosSuscripcion.Tono.Advertencia => "Brocha.Advertencia",
-            TextosSuscripcion.Tono.Amenaza => "Brocha.Amenaza",
+            TextosSuscripcion.Tono.Aviso => "Brocha.Advertencia",
+            TextosSuscripcion.Tono.Mal => "Brocha.Amenaza",
             _ => "Brocha.Texto.Terciario"
         });
         var destino = AbrePlanes ? "Abre los planes." : "Abre Configuración › Suscripción.";
@@ -150,9 +150,9 @@ internal sealed class TarjetaPlanLateral : Button
 
     private static (string estado, string pildora) Colores(TextosSuscripcion.Tono tono) => tono switch
     {
-        TextosSuscripcion.Tono.Exito => ("Brocha.Exito", "Color.Pildora.Exito"),
-        TextosSuscripcion.Tono.Advertencia => ("Brocha.Advertencia", "Color.Pildora.Advertencia"),
-        TextosSuscripcion.Tono.Amenaza => ("Brocha.Amenaza", "Color.Pildora.Amenaza"),
+        TextosSuscripcion.Tono.Bien => ("Brocha.Exito", "Color.Pildora.Exito"),
+        TextosSuscripcion.Tono.Aviso => ("Brocha.Advertencia", "Color.Pildora.Advertencia"),
+        TextosSuscripcion.Tono.Mal => ("Brocha.Amenaza", "Color.Pildora.Amenaza"),
         _ => ("Brocha.Texto.Secundario", "Color.Pildora.Neutro"),
     };
 }

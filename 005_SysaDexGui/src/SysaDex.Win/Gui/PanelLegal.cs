@@ -23,24 +23,24 @@ internal static class PanelLegal
         TextBlock linea = new()
         {
             // los puntos de lista llevan viñeta
-            Text = bloque.Tipo == TipoBloqueLegal.Punto ? "•  " + bloque.Texto : bloque.Texto,
+            Text = bloque.Tipo == TipoBloqueLegal.Vineta ? "•  " + bloque.Texto : bloque.Texto,
             TextWrapping = TextWrapping.Wrap
         };
         switch (bloque.Tipo)
         {
-            case TipoBloqueLegal.Titulo:
+            case TipoBloqueLegal.Seccion:
                 linea.FontSize = 15;
                 linea.FontWeight = FontWeights.SemiBold;
                 linea.Margin = new Thickness(0, 18, 0, 6);
                 linea.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Titular");
                 break;
-            case TipoBloqueLegal.Subtitulo:
+            case TipoBloqueLegal.Subseccion:
                 linea.FontSize = 13.5;
                 linea.FontWeight = FontWeights.SemiBold;
                 linea.Margin = new Thickness(0, 12, 0, 4);
                 linea.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Texto.Principal");
                 break;
-            case TipoBloqueLegal.Punto:
+            case TipoBloqueLegal.Vineta:
                 // puntos del documento: un poco sangrados y más apretados que
                 // los párrafos
                 linea.FontSize = 13;

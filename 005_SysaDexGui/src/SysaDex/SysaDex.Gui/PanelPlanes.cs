@@ -431,9 +431,9 @@ internal sealed class PanelPlanes : Border
                     () => _bus.Publicar(new SolicitarEmpezarPrueba()),
                 TextosPlanes.Accion.Pagar =>
                     () => _bus.Publicar(new SolicitarPagarPlan(id, Periodo)),
-                TextosPlanes.Accion.CambiarDePlan =>
+                TextosPlanes.Accion.CambiarPlan =>
                     () => _bus.Publicar(new SolicitarCambiarPlan(id, Periodo, 0)),
-                TextosPlanes.Accion.Desistir =>
+                TextosPlanes.Accion.AnularCambio =>
                     () => _bus.Publicar(new SolicitarCambiarPlan("", "", 0)),
                 _ => null,
             };

@@ -221,7 +221,7 @@ internal sealed class IconoDeBandeja : IDisposable
         switch (evento)
         {
         case NIN_SELECT or NIN_KEYSELECT:
-            _alElegir(Nucleo.IdMenuBandeja.AlternarProteccion);
+            _alElegir(Nucleo.IdMenuBandeja.Abrir);
             break;
         case NIN_BALLOONUSERCLICK:
             _alPulsarGlobo();

@@ -1,0 +1,23 @@
+// Stand-in del backend de SysaDex (no es el servidor real): arranca ServidorSimulado en loopback.
+// Uso: dotnet run --project stubs/ServidorSimulado [-- --puerto 5080]
+using System.Globalization;
+using SysaDex.Simulado;
+
+var puerto = ServidorSimulado.PuertoPorDefecto;
+var posicion = Array.IndexOf(args, "--puerto");
+if (posicion >= 0 && posicion + 1 < args.Length)
+{
+    puerto = int.Parse(args[posicion + 1], CultureInfo.InvariantCulture);
+}
+
+using var servidor = new ServidorSimulado(puerto, Console.Out);
+servidor.Iniciar();
+Console.WriteLine($"ServidorSimulado (stand-in del backend de SysaDex) escucha en {servidor.UrlBase}. Ctrl+C para terminar.");
+
+var fin = new TaskCompletionSource();
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    fin.TrySetResult();
+};
+await fin.Task;
