@@ -47,7 +47,7 @@ public sealed partial class ServidorSimulado
     }
 
     /// <summary>El agente de un equipo vinculado avisa de una conexión de red que frenó (o solo vio).</summary>
-    public string ReportarAlertaRed(string hwid, string procesoLocal, string ipDestino, int? puertoDestino, string accion = "Bloqueada")
+    public string ReportarAlertaRed(string hwid, string procesoLocal, string ipDestino, int? puertoDestino, string accion = "Bloqueado")
     {
         lock (_candado)
         {

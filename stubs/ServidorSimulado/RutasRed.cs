@@ -28,7 +28,7 @@ public sealed partial class ServidorSimulado
         ("GET", ["equipos", var hwid]) => ConEquipo(p, hwid, Detalle),
         ("PUT", ["equipos", var hwid]) => ConReauth(p, "renombrar_equipo", () => ConEquipo(p, hwid, Renombrar)),
         ("DELETE", ["equipos", var hwid]) => ConReauth(p, "desvincular_equipo", () => ConEquipo(p, hwid, Desvincular)),
-        ("POST", ["equipos", var hwid, "block"]) => ConReauth(p, "revocar_acceso", () => ConEquipo(p, hwid, (_, e) => Acceso(e, "Revocado"))),
+        ("POST", ["equipos", var hwid, "block"]) => ConReauth(p, "revocar_acceso", () => ConEquipo(p, hwid, (_, e) => Acceso(e, "Bloqueado"))),
         ("POST", ["equipos", var hwid, "unblock"]) => ConReauth(p, "restaurar_acceso", () => ConEquipo(p, hwid, (_, e) => Acceso(e, "Activo"))),
         ("POST", ["equipos", var hwid, "proteccion", "desactivar"]) =>
             ConReauth(p, "desactivar_proteccion", () => ConEquipo(p, hwid, DesactivarProteccion)),
@@ -118,7 +118,7 @@ public sealed partial class ServidorSimulado
     private static Respuesta Acceso(Equipo e, string estado)
     {
         e.Estado = estado;
-        if (estado == "Revocado") AvisarCuenta(e.Cuenta, "equipo_revocado");
+        if (estado == "Bloqueado") AvisarCuenta(e.Cuenta, "equipo_revocado");
         return Ok();
     }
 

@@ -104,7 +104,7 @@ public sealed class ServidorRedTests : IDisposable
         Assert.True((await red.RenombrarAsync("HW-1", "Oficina", await _e.ReauthAsync(token, "renombrar_equipo"))).ok);
         Assert.True((await red.RevocarAsync("HW-1", await _e.ReauthAsync(token, "revocar_acceso"))).ok);
         var revocado = Assert.Single((await red.ListarEquiposAsync()).Items);
-        Assert.Equal(("Oficina", "Revocado"), (revocado.NombrePc, revocado.Estado));
+        Assert.Equal(("Oficina", "Bloqueado"), (revocado.NombrePc, revocado.Estado));
         Assert.True((await red.RestaurarAsync("HW-1", await _e.ReauthAsync(token, "restaurar_acceso"))).ok);
         Assert.Equal("Activo", Assert.Single((await red.ListarEquiposAsync()).Items).Estado);
 
