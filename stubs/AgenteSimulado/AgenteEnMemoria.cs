@@ -61,6 +61,8 @@ internal sealed class AgenteEnMemoria : IDisposable
 
     private sealed record Retencion(long Id, string Ruta, string Hash, DateTime VenceEn);
     private sealed record Incidente(string Id, string Ruta, string Referencia, DateTime Fecha);
+    private static readonly TimeSpan PlazoRansomware = TimeSpan.FromMinutes(5);
+
     private sealed record Detenido(long Id, string Responsable, string Hash, string Orden, string Gravedad, DateTime Desde);
 
     public AgenteEnMemoria(IReadOnlyList<string>? raices) => _raices = raices;
@@ -348,7 +350,8 @@ internal sealed class AgenteEnMemoria : IDisposable
         items = _detenidos.Values.Select(d => new
         {
             id = d.Id, responsable = d.Responsable, hash = d.Hash, orden = d.Orden, gravedad = d.Gravedad,
-            segundos = (long)(DateTime.UtcNow - d.Desde).TotalSeconds,
+            // Lo que le queda al plazo para decidir antes de que el programa detenido se cierre solo.
+            segundos = Math.Max(0, (long)(PlazoRansomware - (DateTime.UtcNow - d.Desde)).TotalSeconds),
         }),
     };
 
