@@ -93,12 +93,9 @@ public sealed class MarcoCuadro : Border
         get => _cuerpo;
         set
         {
+            if (_sinDesplazar && _cuerpo is not null) _rejilla.Children.Remove(_cuerpo);
             _cuerpo = value;
-            if (_sinDesplazar)
-            {
-                _desplazable.Content = null;
-                Colocar(value);
-            }
+            if (_sinDesplazar) Colocar();
             else _desplazable.Content = value;
         }
     }
@@ -124,18 +121,17 @@ public sealed class MarcoCuadro : Border
         _sinDesplazar = true;
         _rejilla.Children.Remove(_desplazable);
         _desplazable.Content = null;
-        Colocar(_cuerpo);
+        Colocar();
     }
 
     /// <summary>Quita la X: el cuadro solo se cierra desde su propio contenido.</summary>
     public void QuitarCerrar() => _cerrar.Visibility = Visibility.Collapsed;
 
-    private void Colocar(UIElement? cuerpo)
+    /// <summary>Sin desplazable, el cuerpo ocupa él mismo la fila central del marco.</summary>
+    private void Colocar()
     {
-        foreach (var hijo in _rejilla.Children.OfType<UIElement>().Where(h => Grid.GetRow(h) == 1).ToList())
-            _rejilla.Children.Remove(hijo);
-        if (cuerpo is null) return;
-        Grid.SetRow(cuerpo, 1);
-        _rejilla.Children.Add(cuerpo);
+        if (_cuerpo is null) return;
+        Grid.SetRow(_cuerpo, 1);
+        _rejilla.Children.Add(_cuerpo);
     }
 }
