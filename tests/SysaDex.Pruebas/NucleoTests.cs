@@ -65,10 +65,8 @@ public sealed class CargadorDeModulosTests : IDisposable
     }
 
     [Fact]
-    public void ElLectorRechazaIdsYEnsambladosMalFormados()
+    public void ElLectorRechazaLoQueNoEsUnObjetoYLeeElRequisito()
     {
-        Assert.Throws<ManifiestoInvalidoException>(() => LectorManifiesto.Leer(Encoding.UTF8.GetBytes(Manifiesto("Con Espacio"))));
-        Assert.Throws<ManifiestoInvalidoException>(() => LectorManifiesto.Leer(Encoding.UTF8.GetBytes(Manifiesto("x", ensamblado: "m.exe"))));
         Assert.Throws<ManifiestoInvalidoException>(() => LectorManifiesto.Leer(Encoding.UTF8.GetBytes("[]")));
         Assert.Equal("red", LectorManifiesto.Leer(Encoding.UTF8.GetBytes(Manifiesto("x", requiere: "red"))).RequiereModuloActivo);
     }

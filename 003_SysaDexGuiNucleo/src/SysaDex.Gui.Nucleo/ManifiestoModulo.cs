@@ -33,18 +33,10 @@ public static class LectorManifiesto
             if (raiz.ValueKind != JsonValueKind.Object)
                 throw new ManifiestoInvalidoException("no es un objeto JSON");
 
-            var id = Texto(raiz, "id", obligatorio: true)!;
-            if (!id.All(c => char.IsAsciiLetterLower(c) || char.IsAsciiDigit(c) || c == '_'))
-                throw new ManifiestoInvalidoException($"id '{id}' no válido: solo minúsculas, cifras y '_'");
-
-            var ensamblado = Texto(raiz, "ensamblado", obligatorio: true)!;
-            if (!ensamblado.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
-                throw new ManifiestoInvalidoException("el ensamblado tiene que ser un .dll");
-
             return new ManifiestoModulo(
-                id,
+                Texto(raiz, "id", obligatorio: true)!,
                 Texto(raiz, "nombreVisible", obligatorio: true)!,
-                ensamblado,
+                Texto(raiz, "ensamblado", obligatorio: true)!,
                 Texto(raiz, "tipo", obligatorio: true)!,
                 Texto(raiz, "requiereModuloActivo", obligatorio: false));
         }

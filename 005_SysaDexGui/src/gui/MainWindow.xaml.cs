@@ -2309,7 +2309,10 @@ public partial class MainWindow : Window, IDisposable
             {
                 _token.AccessToken = resultado.AccessToken;
                 _refreshToken = resultado.RefreshToken;
-                SesionPersistida.Guardar(resultado.RefreshToken, null);
+                if (SesionPersistida.Leer(null) != null)
+                {
+                    SesionPersistida.Guardar(resultado.RefreshToken, null);
+                }
                 expiraEnSegundos = resultado.ExpiraEnSegundos;
             }
         }

@@ -60,7 +60,7 @@ public static class VerificadorServidorPipe
         {
             if (!GetNamedPipeServerProcessId(canal, out var pid)) return false;
             if (!ImagenDelProceso(pid, out var imagen) ||
-                !string.Equals(Path.GetFullPath(imagen), Path.GetFullPath(exeEsperado), StringComparison.OrdinalIgnoreCase))
+                !string.Equals(imagen, RutaDeDispositivo(exeEsperado), StringComparison.OrdinalIgnoreCase))
                 return false;
             return ServicioEnProceso(nombreServicio, pid, exigirSistema);
         }
@@ -70,17 +70,40 @@ public static class VerificadorServidorPipe
         }
     }
 
-    /// <summary>La ruta completa de la imagen del proceso <paramref name="pid"/>.</summary>
+    /// <summary>
+    /// La imagen del proceso <paramref name="pid"/> como ruta de dispositivo (<c>\Device\HarddiskVolume3\…</c>), leída
+    /// de la lista de procesos del sistema: no abre el proceso, así que un usuario sin elevar también la lee para un
+    /// servicio de LocalSystem.
+    /// </summary>
     private static bool ImagenDelProceso(uint pid, out string imagen)
     {
         imagen = "";
-        using var proceso = OpenProcess(ProcessQueryLimitedInformation, false, pid);
-        if (proceso.IsInvalid) return false;
-        var buffer = new StringBuilder(1024);
-        var largo = (uint)buffer.Capacity;
-        if (!QueryFullProcessImageName(proceso, 0, buffer, ref largo)) return false;
-        imagen = buffer.ToString(0, (int)largo);
-        return true;
+        var buffer = Marshal.AllocHGlobal(TamanoNombreImagen);
+        try
+        {
+            var info = new SystemProcessIdInformation
+            {
+                ProcessId = (IntPtr)pid, MaximumLength = TamanoNombreImagen, Buffer = buffer,
+            };
+            if (NtQuerySystemInformation(SystemProcessIdInformationClase, ref info,
+                    Marshal.SizeOf<SystemProcessIdInformation>(), IntPtr.Zero) != 0) return false;
+            imagen = Marshal.PtrToStringUni(info.Buffer, info.Length / 2);
+            return imagen.Length > 0;
+        }
+        finally { Marshal.FreeHGlobal(buffer); }
+    }
+
+    /// <summary>
+    /// <paramref name="ruta"/> (<c>C:\…</c>) en la forma de <see cref="ImagenDelProceso"/>: la unidad cambiada por el
+    /// dispositivo al que apunta. Vacía si no lleva letra de unidad o la unidad no se resuelve.
+    /// </summary>
+    private static string RutaDeDispositivo(string ruta)
+    {
+        var completa = Path.GetFullPath(ruta);
+        if (completa.Length < 3 || completa[1] != ':' || completa[2] != '\\') return "";
+        var dispositivo = new StringBuilder(1024);
+        if (QueryDosDevice(completa[..2], dispositivo, dispositivo.Capacity) == 0) return "";
+        return dispositivo.ToString() + completa[2..];
     }
 
     /// <summary>
@@ -125,12 +148,21 @@ public static class VerificadorServidorPipe
 
     // ---- Win32 -------------------------------------------------------------------------------
 
-    private const uint ProcessQueryLimitedInformation = 0x1000;
+    private const int SystemProcessIdInformationClase = 88;
+    private const ushort TamanoNombreImagen = 0xFFFE;
     private const uint ScManagerConnect = 0x0001;
     private const uint ServiceQueryConfig = 0x0001;
     private const uint ServiceQueryStatus = 0x0004;
     private const int ScStatusProcessInfo = 0;
     private const uint ServiceRunning = 0x0004;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SystemProcessIdInformation
+    {
+        public IntPtr ProcessId;
+        public ushort Length, MaximumLength;
+        public IntPtr Buffer;
+    }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct ServiceStatusProcess
@@ -152,12 +184,11 @@ public static class VerificadorServidorPipe
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint serverProcessId);
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern SafeProcessHandle OpenProcess(uint acceso, [MarshalAs(UnmanagedType.Bool)] bool heredar, uint pid);
+    [DllImport("ntdll.dll")]
+    private static extern int NtQuerySystemInformation(int clase, ref SystemProcessIdInformation info, int tamano, IntPtr necesario);
 
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool QueryFullProcessImageName(SafeProcessHandle proceso, uint flags, StringBuilder nombre, ref uint largo);
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryDosDeviceW")]
+    private static extern int QueryDosDevice(string unidad, StringBuilder destino, int tamano);
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "OpenSCManagerW")]
     private static extern IntPtr OpenSCManager(string? maquina, string? baseDeDatos, uint acceso);
