@@ -77,6 +77,8 @@ internal sealed class Equipo
     public string Estado { get; set; } = "Activo";
     public string? SoVersion { get; init; }
     public string? IpPublica { get; init; }
+    public DatosAgente Agente { get; init; } = new();
+    public DateTime? UltimoEscaneo { get; set; }
     public DateTime VinculadoEn { get; init; }
     public DateTime UltimaConexion { get; set; }
     public DateTime? ProteccionDesactivadaHasta { get; set; }
@@ -98,7 +100,17 @@ internal sealed class Incidente
     public DateTime Fecha { get; init; }
     public string? TipoAmenaza { get; init; }
     public string? Familia { get; init; }
+    public DetalleDeteccion Detalle { get; init; } = new();
 }
+
+/// <summary>Lo que el agente de un equipo cuenta de sí mismo al pedir unirse, además del SO y la IP de origen.</summary>
+public sealed record DatosAgente(string? VersionAgente = null, string? IpPrivada = null, string? Mac = null,
+    int? VersionFirmas = null, int? VersionReglas = null);
+
+/// <summary>Lo que el agente cuenta de un archivo detectado, además de su ruta, su huella y la amenaza.</summary>
+public sealed record DetalleDeteccion(string? ProcesoPadre = null, string? UsuarioWindows = null, string? IpOrigen = null,
+    string? DominioOrigen = null, string? UrlDescarga = null, DateTime? FechaDescarga = null, DateTime? FechaEjecucion = null,
+    long? TamanoBytes = null, double? Entropia = null);
 
 /// <summary>Un intento de conexión de red que el agente de un equipo frenó o avisó.</summary>
 internal sealed record AlertaRed(string Id, Cuenta Cuenta, string EquipoHwid, string Proceso, string IpDestino,
@@ -113,6 +125,8 @@ internal sealed class SolicitudVinculacion
     public required string NombrePc { get; init; }
     public string? SoVersion { get; init; }
     public string? IpOrigen { get; init; }
+    public string Rol { get; init; } = "Estacion";
+    public DatosAgente Agente { get; init; } = new();
     public string Estado { get; set; } = "Pendiente";
     public DateTime CreadaEn { get; init; }
 }

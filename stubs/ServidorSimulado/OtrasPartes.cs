@@ -9,7 +9,8 @@ public sealed partial class ServidorSimulado
     /// El agente de un equipo pide unirse con un código de vinculación: queda una solicitud
     /// pendiente en la cuenta dueña del código. Devuelve su id, o null si el código no vale.
     /// </summary>
-    public string? UnirEquipo(string codigoVinculacion, string hwid, string nombrePc, string? soVersion = null, string? ipOrigen = null)
+    public string? UnirEquipo(string codigoVinculacion, string hwid, string nombrePc, string? soVersion = null, string? ipOrigen = null,
+        DatosAgente? agente = null, string rol = "Estacion")
     {
         lock (_candado)
         {
@@ -21,37 +22,51 @@ public sealed partial class ServidorSimulado
             var solicitud = new SolicitudVinculacion
             {
                 Id = NuevoId(), Cuenta = cuenta, Hwid = hwid, NombrePc = nombrePc, SoVersion = soVersion,
-                IpOrigen = ipOrigen, CreadaEn = Ahora,
+                IpOrigen = ipOrigen, CreadaEn = Ahora, Rol = rol, Agente = agente ?? new(),
             };
             _solicitudes.Add(solicitud);
             return solicitud.Id;
         }
     }
 
-    /// <summary>El agente de un equipo vinculado manda a cuarentena un archivo. Devuelve el id del incidente.</summary>
-    public string ReportarDeteccion(string hwid, string ruta, string hashSha256, string gravedad = "Alto",
-        string? tipoAmenaza = null, string? familia = null)
+    /// <summary>
+    /// El agente de un equipo vinculado manda a cuarentena un archivo que encontró al escanear. Devuelve el id
+    /// del incidente, o null si ese equipo no está vinculado.
+    /// </summary>
+    public string? ReportarDeteccion(string hwid, string ruta, string hashSha256, string gravedad = "Alto",
+        string? tipoAmenaza = null, string? familia = null, DetalleDeteccion? detalle = null)
     {
         lock (_candado)
         {
-            var equipo = _equipos.First(e => e.Hwid == hwid);
+            if (_equipos.FirstOrDefault(e => e.Hwid == hwid) is not { } equipo)
+            {
+                return null;
+            }
             var incidente = new Incidente
             {
                 Id = NuevoId(), Cuenta = equipo.Cuenta, EquipoHwid = hwid, Ruta = ruta, Hash = hashSha256.ToLowerInvariant(),
                 Gravedad = gravedad, Referencia = "SX-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
-                Fecha = Ahora, TipoAmenaza = tipoAmenaza, Familia = familia,
+                Fecha = Ahora, TipoAmenaza = tipoAmenaza, Familia = familia, Detalle = detalle ?? new(),
             };
             _incidentes.Add(incidente);
+            equipo.UltimoEscaneo = equipo.UltimaConexion = Ahora;
             return incidente.Id;
         }
     }
 
-    /// <summary>El agente de un equipo vinculado avisa de una conexión de red que frenó (o solo vio).</summary>
-    public string ReportarAlertaRed(string hwid, string procesoLocal, string ipDestino, int? puertoDestino, string accion = "Bloqueado")
+    /// <summary>
+    /// El agente de un equipo vinculado avisa de una conexión de red que frenó (o solo vio). Devuelve el id de
+    /// la alerta, o null si ese equipo no está vinculado.
+    /// </summary>
+    public string? ReportarAlertaRed(string hwid, string procesoLocal, string ipDestino, int? puertoDestino, string accion = "Bloqueado")
     {
         lock (_candado)
         {
-            var equipo = _equipos.First(e => e.Hwid == hwid);
+            if (_equipos.FirstOrDefault(e => e.Hwid == hwid) is not { } equipo)
+            {
+                return null;
+            }
+            equipo.UltimaConexion = Ahora;
             var alerta = new AlertaRed(NuevoId(), equipo.Cuenta, hwid, procesoLocal, ipDestino, puertoDestino, accion, Ahora);
             _alertas.Add(alerta);
             return alerta.Id;
@@ -85,6 +100,24 @@ public sealed partial class ServidorSimulado
             var aviso = new AvisoGeneral(NuevoId(), tipo, titulo, texto, accion);
             _avisosGenerales.Add(aviso);
             return aviso.Id;
+        }
+    }
+
+    /// <summary>
+    /// Los términos cambiaron después de que la cuenta aceptara los de <paramref name="versionAceptada"/>: al
+    /// entrar se le piden los vigentes. Devuelve false si no hay cuenta con ese correo o esa versión no es
+    /// anterior a la vigente.
+    /// </summary>
+    public bool TerminosAceptadosEn(string correo, string versionAceptada)
+    {
+        lock (_candado)
+        {
+            if (PorCorreo(correo) is not { } cuenta || string.CompareOrdinal(versionAceptada, VersionTerminos) >= 0)
+            {
+                return false;
+            }
+            cuenta.TerminosVersion = versionAceptada;
+            return true;
         }
     }
 

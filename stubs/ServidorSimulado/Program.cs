@@ -13,6 +13,16 @@ if (posicion >= 0 && posicion + 1 < args.Length)
 using var servidor = new ServidorSimulado(puerto, Console.Out);
 servidor.Iniciar();
 Console.WriteLine($"ServidorSimulado (stand-in del backend de SysaDex) escucha en {servidor.UrlBase}. Ctrl+C para terminar.");
+Console.WriteLine("Lo que mandan las otras partes se escribe aquí, una línea cada vez:\n" + ServidorSimulado.LineasDeConsola);
+
+// Las líneas de la consola; si no hay entrada (sin terminal), el servidor sigue hasta Ctrl+C.
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine() is { } linea)
+    {
+        Console.WriteLine(servidor.Ejecutar(linea));
+    }
+});
 
 var fin = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) =>

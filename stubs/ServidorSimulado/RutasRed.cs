@@ -6,6 +6,9 @@ namespace SysaDex.Simulado;
 
 public sealed partial class ServidorSimulado
 {
+    /// <summary>La versión más reciente del agente que publica el stand-in: la de los equipos que están al día.</summary>
+    private const string VersionAgenteVigente = "1.0.0";
+
     private Respuesta? RutaRed(Peticion p) => (p.Metodo, p.Partes) switch
     {
         ("GET", ["dashboard", "network"]) => Ok(EquiposDe(p.Cuenta).Select(EquipoJson).ToList()),
@@ -46,11 +49,20 @@ public sealed partial class ServidorSimulado
             ? hacer(p, equipo)
             : NoEncontrado("Ese equipo no está en tu cuenta.");
 
-    private static object EquipoJson(Equipo e) => new
+    /// <summary>
+    /// Desactualizado: su agente es anterior al vigente. En espera: es una Estación desactualizada cuyo Principal
+    /// ya tiene el vigente, así que se pondrá al día sola.
+    /// </summary>
+    private object EquipoJson(Equipo e) => new
     {
         hwid = e.Hwid, nombre_pc = e.NombrePc, rol = e.Rol, estado = e.Estado, so_version = e.SoVersion,
-        ultima_conexion = e.UltimaConexion, version_agente = (string?)null, desactualizado = false, en_espera = false,
+        ultima_conexion = e.UltimaConexion, version_agente = e.Agente.VersionAgente, desactualizado = Desactualizado(e),
+        en_espera = Desactualizado(e) && e.Rol != "Principal"
+            && EquiposDe(e.Cuenta).Any(p => p.Rol == "Principal" && p.Agente.VersionAgente is not null && !Desactualizado(p)),
     };
+
+    private static bool Desactualizado(Equipo e) =>
+        Version.TryParse(e.Agente.VersionAgente, out var v) && v < Version.Parse(VersionAgenteVigente);
 
     private static object AlertaJson(AlertaRed a) => new
     {
@@ -86,16 +98,16 @@ public sealed partial class ServidorSimulado
             vinculado_en = e.VinculadoEn,
             proteccion_desactivada_hasta = hasta,
             incidentes_30d = _incidentes.Count(i => i.EquipoHwid == e.Hwid && i.Fecha > Ahora.AddDays(-30)),
-            version_agente = (string?)null,
+            version_agente = e.Agente.VersionAgente,
             proteccion_activa = hasta is null,
-            ultimo_escaneo = (DateTime?)null,
-            ip_privada = (string?)null,
+            ultimo_escaneo = e.UltimoEscaneo,
+            ip_privada = e.Agente.IpPrivada,
             ip_publica = e.IpPublica,
-            mac_address = (string?)null,
+            mac_address = e.Agente.Mac,
             estado_reportado_en = e.UltimaConexion,
-            version_firmas = (int?)null,
-            version_reglas = (int?)null,
-            version_vigente = (string?)null,
+            version_firmas = e.Agente.VersionFirmas,
+            version_reglas = e.Agente.VersionReglas,
+            version_vigente = VersionAgenteVigente,
         });
     }
 
@@ -167,7 +179,8 @@ public sealed partial class ServidorSimulado
         _equipos.Add(new Equipo
         {
             Hwid = solicitud.Hwid, Cuenta = c, NombrePc = solicitud.NombrePc, SoVersion = solicitud.SoVersion,
-            IpPublica = solicitud.IpOrigen, VinculadoEn = Ahora, UltimaConexion = Ahora,
+            IpPublica = solicitud.IpOrigen, VinculadoEn = Ahora, UltimaConexion = Ahora, Rol = solicitud.Rol,
+            Agente = solicitud.Agente,
         });
         solicitud.Estado = "Aprobada";
         if (c.Situacion == "prueba_sin_iniciar")

@@ -21,7 +21,7 @@ public sealed class ServidorRedTests : IDisposable
     private static string Huella(string ruta) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ruta))).ToLowerInvariant();
 
     private string Detectar(string hwid, string ruta, string gravedad = "Alto") =>
-        _e.Servidor.ReportarDeteccion(hwid, ruta, Huella(ruta), gravedad);
+        _e.Servidor.ReportarDeteccion(hwid, ruta, Huella(ruta), gravedad)!;
 
     /// <summary>Una cuenta con la prueba gratuita y un equipo vinculado.</summary>
     private async Task<TokenAlmacenado> CuentaConEquipoAsync()
