@@ -19,7 +19,6 @@ internal sealed class AgenteEnMemoria : IDisposable
     private const string TipoEicar = "Otro";
     private const string NombreEicar = "Archivo de prueba";
 
-    private const string Version = "1.0.0";
     private const int PorPaginaRetenciones = 50;
     private const int PorPaginaCuarentena = 10;
     private const long TamanoMaximoLeido = 64L * 1024 * 1024;
@@ -55,9 +54,14 @@ internal sealed class AgenteEnMemoria : IDisposable
     private long _ultimoDetenido;
     private readonly SortedDictionary<long, Detenido> _detenidos = new();
 
-    // Actualizaciones.
+    // Actualizaciones: la versión instalada, la publicada que aún no se instaló y la última instalación.
     private bool _actualizacionAuto = true;
     private long _comprobada;
+    private string _version = "1.0.0";
+    private string _disponible = "", _notas = "", _ultima = "", _ultimaVersion = "";
+    private DateTime? _instalandoDesde;
+    private static readonly TimeSpan DuracionDescarga = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan DuracionInstalacion = TimeSpan.FromSeconds(2);
 
     private sealed record Retencion(long Id, string Ruta, string Hash, DateTime VenceEn);
     private sealed record Incidente(string Id, string Ruta, string Referencia, DateTime Fecha);
@@ -76,12 +80,12 @@ internal sealed class AgenteEnMemoria : IDisposable
         lock (_candado)
         {
             AvanzarUnion();
+            AvanzarActualizacion();
             object respuesta = verbo switch
             {
                 "ESTADO" => Estado(),
                 "BUSCAR_ACTUALIZACION" => Buscar(),
-                // El simulado no tiene de dónde bajar una versión: nunca hay una lista para instalar.
-                "ACTUALIZAR_AHORA" => Error("SIN_ACTUALIZACION"),
+                "ACTUALIZAR_AHORA" => ActualizarAhora(),
                 "ACTUALIZACION_AUTO" => CambiarAutomatica(arg),
                 "RETENCIONES" => Retenciones(arg),
                 "FAMILIAS" => new { ok = true, datos = new { familias = new[] { new { id = FamiliaEicar, tipo = TipoEicar, nombre = NombreEicar } } } },
@@ -133,10 +137,13 @@ internal sealed class AgenteEnMemoria : IDisposable
         primer_analisis_hecho = _ultimoEscaneo is not null,
         amsi = "activo",
         ransomware_suspendidos = _detenidos.Count,
-        version = Version,
+        version = _version,
         actualizacion_auto = _actualizacionAuto,
-        actualizacion_estado = _comprobada == 0 ? "" : "al_dia",
-        actualizacion_disponible = "",
+        actualizacion_estado = EstadoActualizacion(),
+        actualizacion_disponible = _disponible,
+        actualizacion_notas = _notas,
+        ultima_actualizacion = _ultima,
+        ultima_actualizacion_version = _ultimaVersion,
         actualizacion_comprobada = _comprobada,
     };
 
@@ -146,6 +153,42 @@ internal sealed class AgenteEnMemoria : IDisposable
     {
         _comprobada = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return Ok();
+    }
+
+    private string EstadoActualizacion() => _instalandoDesde is { } desde
+        ? DateTime.UtcNow - desde < DuracionDescarga ? "descargando" : "aplicando"
+        : _disponible.Length > 0 ? "disponible" : _comprobada == 0 ? "" : "al_dia";
+
+    /// <summary>Se publicó una versión más nueva que la instalada: queda disponible, con sus notas.</summary>
+    public string? PublicarActualizacion(string version, string notas)
+    {
+        lock (_candado)
+        {
+            if (!System.Version.TryParse(version, out var nueva) || version.Split('.').Length != 3 || nueva <= System.Version.Parse(_version))
+                return $"«{version}» no es una versión X.Y.Z más nueva que la instalada ({_version})";
+            if (_instalandoDesde is not null) return "ya se está instalando otra versión";
+            _disponible = version;
+            _notas = notas;
+            return null;
+        }
+    }
+
+    /// <summary>Instalar la versión disponible: se descarga, se aplica y queda como la instalada.</summary>
+    private object ActualizarAhora()
+    {
+        if (_disponible.Length == 0 || _instalandoDesde is not null) return Error("SIN_ACTUALIZACION");
+        _instalandoDesde = DateTime.UtcNow;
+        return Ok();
+    }
+
+    private void AvanzarActualizacion()
+    {
+        if (_instalandoDesde is not { } desde || DateTime.UtcNow - desde < DuracionDescarga + DuracionInstalacion) return;
+        _instalandoDesde = null;
+        _version = _ultimaVersion = _disponible;
+        _ultima = "ok";
+        _disponible = _notas = "";
+        _comprobada = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     }
 
     private object CambiarAutomatica(string arg)
@@ -276,6 +319,8 @@ internal sealed class AgenteEnMemoria : IDisposable
                 _revisados++;
                 if (hash is null) continue;
                 _detecciones++;
+                // Un archivo ya retenido o en la cuarentena de este PC no se retiene otra vez.
+                if (_retenciones.Values.Any(r => r.Ruta == archivo) || _cuarentena.Any(i => i.Ruta == archivo)) continue;
                 var id = ++_ultimaRetencion;
                 _retenciones[id] = new Retencion(id, archivo, hash, DateTime.UtcNow.AddDays(1));
             }

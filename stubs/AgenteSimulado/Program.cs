@@ -13,6 +13,16 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 using var servidor = new ServidorAgente(raices.Count > 0 ? raices : null);
 servidor.Iniciar(nombrePipe);
 Console.WriteLine($"AgenteSimulado (stand-in de SysaDexService) atiende el canal «{nombrePipe}». Ctrl+C para salir.");
+Console.WriteLine("Lo que pasa en el equipo se escribe aquí, una línea cada vez:\n" + ServidorAgente.LineasDeConsola);
+
+// Las líneas de la consola; si no hay entrada (sin terminal), el agente sigue hasta Ctrl+C.
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine() is { } linea)
+    {
+        Console.WriteLine(servidor.Ejecutar(linea));
+    }
+});
 
 var salir = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; salir.TrySetResult(); };

@@ -3,6 +3,7 @@
 // sale un valor JSON en UTF-8 y el servidor cierra.
 using System.IO.Pipes;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SysaDex.AgenteSimulado;
 
@@ -33,6 +34,32 @@ public sealed class ServidorAgente : IDisposable
     /// </summary>
     public long DetenerPrograma(string responsable, string orden, string gravedad = "Alto")
         => _agente.DetenerPrograma(responsable, orden, gravedad);
+
+    /// <summary>Las líneas que entiende la consola; un texto con espacios va entre comillas.</summary>
+    public const string LineasDeConsola = """
+        ransomware <ruta_del_programa> <orden> [gravedad=Alto]   (orden: vssadmin-delete-shadows, wbadmin-delete, senuelo, rafaga…)
+        actualizacion <versión X.Y.Z> ["notas de la versión"]
+        """;
+
+    /// <summary>
+    /// Atiende una línea de la consola: lo que pasa en el equipo fuera del programa (la defensa contra ransomware
+    /// detiene un programa, se publica una versión nueva). Devuelve lo que hizo o por qué no.
+    /// </summary>
+    public string Ejecutar(string linea)
+    {
+        var a = Regex.Matches(linea, "(?:[^\\s\"]+|\"[^\"]*\")+").Select(m => m.Value.Replace("\"", "")).ToList();
+        var gravedad = a.FirstOrDefault(p => p.StartsWith("gravedad=", StringComparison.Ordinal))?["gravedad=".Length..] ?? "Alto";
+        a.RemoveAll(p => p.StartsWith("gravedad=", StringComparison.Ordinal));
+        return (a.FirstOrDefault(), a.Count) switch
+        {
+            (null, _) => "",
+            ("ransomware", 3) => $"programa detenido {DetenerPrograma(a[1], a[2], gravedad)}: decide en la alerta de ransomware",
+            ("actualizacion", 2 or 3) => _agente.PublicarActualizacion(a[1], a.Count == 3 ? a[2] : "") is { } porQue
+                ? "rechazada: " + porQue
+                : $"versión {a[1]} disponible",
+            _ => "línea no válida; estas son las que hay:\n" + LineasDeConsola,
+        };
+    }
 
     private static NamedPipeServerStream NuevaInstancia(string nombre) => new(
         nombre, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
