@@ -60,13 +60,16 @@ public sealed class AyudaClient : IDisposable
                 ct).ConfigureAwait(false);
             if (resp.IsSuccessStatusCode)
             {
-                var ok = await resp.Content.ReadFromJsonAsync<RespuestaTicket>(ct).ConfigureAwait(false);
+                RespuestaTicket? ok = null;
+                // Sin cuerpo JSON (un 204, por ejemplo) el ticket se creó igual.
+                try { ok = await resp.Content.ReadFromJsonAsync<RespuestaTicket>(ct).ConfigureAwait(false); }
+                catch (System.Text.Json.JsonException) { }
                 return (true, ok is not null ? $"Enviado. Tu referencia: {ok.Caso}." : "Enviado.");
             }
             var error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
-            return (false, error?.Mensaje ?? "No se pudo enviar el mensaje.");
+            return (false, error?.Mensaje is { Length: > 0 } ? error.Mensaje : "No se pudo enviar el mensaje.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"AyudaClient: fallo de red al crear el ticket: {ex.Message}");
             return (false, "No se pudo conectar con el servidor.");

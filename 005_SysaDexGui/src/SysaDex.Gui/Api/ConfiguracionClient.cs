@@ -72,7 +72,7 @@ public sealed class ConfiguracionClient : IDisposable
             RespuestaError? error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, error?.Mensaje ?? "No se pudieron guardar las políticas.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir("ConfiguracionClient: fallo de red al guardar políticas: " + ex.Message);
             return (false, "No se pudo conectar con el servidor.");
@@ -118,7 +118,7 @@ public sealed class ConfiguracionClient : IDisposable
                     Valor = valor,
                     EquipoHWID = equipoHwid ?? "",
                     ConfirmoAmenaza = confirmado ? true : null,
-                    AvisoVersion = confirmado ? ConfirmacionAmenaza.AvisoVersion : null,
+                    AvisoVersion = confirmado ? ConfirmacionAmenaza.AvisoExcluirVersion : null,
                 }),
             };
             using (peticion)
@@ -134,7 +134,7 @@ public sealed class ConfiguracionClient : IDisposable
                 return new ResultadoExclusion(false, error?.Mensaje ?? "No se pudo añadir la exclusión.", requiereAviso);
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir("ConfiguracionClient: fallo de red al añadir exclusión: " + ex.Message);
             return new ResultadoExclusion(false, "No se pudo conectar con el servidor.", false);
@@ -162,7 +162,7 @@ public sealed class ConfiguracionClient : IDisposable
             RespuestaError? error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, error?.Mensaje ?? "No se pudo eliminar la exclusión.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir("ConfiguracionClient: fallo de red al eliminar exclusión: " + ex.Message);
             return (false, "No se pudo conectar con el servidor.");
@@ -197,7 +197,7 @@ public sealed class ConfiguracionClient : IDisposable
                 return (false, error?.Mensaje ?? "No se pudo cambiar la contraseña.");
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir("ConfiguracionClient: fallo de red al cambiar la contraseña: " + ex.Message);
             return (false, "No se pudo conectar con el servidor.");
@@ -233,7 +233,7 @@ public sealed class ConfiguracionClient : IDisposable
                 return (false, error?.Mensaje ?? "No se pudo desactivar la protección.");
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir("ConfiguracionClient: fallo de red al desactivar la protección: " + ex.Message);
             return (false, "No se pudo conectar con el servidor.");

@@ -125,7 +125,7 @@ public sealed class CuarentenaClient : IDisposable
             if (resp.IsSuccessStatusCode)
                 return (true, "Hecho.");
             var error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
-            return (false, error?.Mensaje ?? "No se pudo completar la acción.");
+            return (false, error?.Mensaje is { Length: > 0 } ? error.Mensaje : "No se pudo completar la acción.");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {

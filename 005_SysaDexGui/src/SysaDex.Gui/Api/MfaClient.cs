@@ -101,7 +101,7 @@ public sealed class MfaClient : IDisposable
             var error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, null, null, error?.Mensaje ?? "No se pudo iniciar la activación de MFA.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"MfaClient: fallo de red al activar MFA: {ex.Message}");
             return (false, null, null, "No se pudo conectar con el servidor.");
@@ -124,7 +124,7 @@ public sealed class MfaClient : IDisposable
             var error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, error?.Mensaje ?? "El código no es válido.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"MfaClient: fallo de red al confirmar MFA: {ex.Message}");
             return (false, "No se pudo conectar con el servidor.");
@@ -149,7 +149,7 @@ public sealed class MfaClient : IDisposable
             var error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, error?.Mensaje ?? "No se pudo desactivar MFA.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"MfaClient: fallo de red al desactivar MFA: {ex.Message}");
             return (false, "No se pudo conectar con el servidor.");
@@ -175,7 +175,7 @@ public sealed class MfaClient : IDisposable
             var error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, error?.Mensaje ?? "No se pudieron generar los códigos.", new List<string>());
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"MfaClient: fallo de red al generar códigos de respaldo: {ex.Message}");
             return (false, "No se pudo conectar con el servidor.", new List<string>());

@@ -104,7 +104,7 @@ public sealed class ReauthClient(Uri baseUrl, TokenAlmacenado token) : IDisposab
                 ),
             };
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"ReauthClient: no se pudo contactar al backend: {ex.Message}");
             return new ResultadoReauth(SiguientePasoReauth.Error, null, "No se pudo conectar con el servidor.");
@@ -135,7 +135,7 @@ public sealed class ReauthClient(Uri baseUrl, TokenAlmacenado token) : IDisposab
             RespuestaError? error = await resp.Content.ReadFromJsonAsync<RespuestaError>(ct).ConfigureAwait(false);
             return (false, error?.Mensaje ?? "No se pudo enviar el código.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             Registro.Escribir($"ReauthClient: no se pudo pedir el código por correo: {ex.Message}");
             return (false, "No se pudo conectar con el servidor.");
