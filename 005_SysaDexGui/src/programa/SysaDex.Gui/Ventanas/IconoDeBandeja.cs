@@ -107,7 +107,9 @@ internal sealed class IconoDeBandeja : IDisposable
 
         var parametros = new HwndSourceParameters("SysaDex.Bandeja")
         {
-            ParentWindow = new IntPtr(-3), // HWND_MESSAGE: ventana de mensajes, sin nada visible.
+            // Sin padre ni WS_VISIBLE: ventana de nivel superior oculta. Una de solo mensajes
+            // (HWND_MESSAGE) no recibe difusiones como TaskbarCreated.
+            ParentWindow = IntPtr.Zero,
             Width = 0, Height = 0, WindowStyle = 0,
         };
         _ventana = new HwndSource(parametros);
@@ -210,7 +212,7 @@ internal sealed class IconoDeBandeja : IDisposable
             // El Explorador se ha reiniciado: el icono ha desaparecido con él y hay que volver
             // a darlo de alta.
             Activo = false;
-            Mostrar(_actual, null);
+            Mostrar(_actual, _texto);
             return IntPtr.Zero;
         }
         if (mensaje != MensajeDeVuelta)
