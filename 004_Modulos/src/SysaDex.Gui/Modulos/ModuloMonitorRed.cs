@@ -751,7 +751,8 @@ public sealed partial class ModuloMonitorRed : IModulo
                 bus.Publicar(new SolicitarListaSolicitudes());
                 bus.Publicar(new SolicitarListaRevisiones());
                 bus.Publicar(new SolicitarAlertasRed(null, 1));
-                if (abierto is not null)
+                // Con más páginas de alertas cargadas, la primera de nuevo las borraría.
+                if (abierto is not null && paginaAlertasEquipo <= 1)
                 {
                     bus.Publicar(new SolicitarAlertasRed(abierto.Hwid, 1));
                 }
