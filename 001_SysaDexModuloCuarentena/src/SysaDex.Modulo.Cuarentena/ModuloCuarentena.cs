@@ -515,8 +515,9 @@ public sealed class ModuloCuarentena : IModulo
         bus.Suscribir<CuarentenaActualizada>(e =>
             rejilla.Dispatcher.Invoke(delegate
             {
+                if (hayError && e.Error == null) estado.Text = "";   // el error de la consulta anterior ya no vale
                 hayError = e.Error != null;
-                if (e.Error != null) { estado.Text = e.Error; return; }
+                if (e.Error != null) { estado.Text = e.Error; Refrescar(); return; }
                 todos = [.. e.Items];
                 Refrescar();
             }));
