@@ -44,11 +44,15 @@ public sealed class AuroraDeFondo : Grid
         ClipToBounds = true;
 
         // Los bordes se funden a transparente: la aurora entera en horizontal y la capa de
-        // luces en vertical, para que las luces no acaben en un corte seco.
+        // luces en vertical, para que las luces no acaben en un corte seco. Con el tamaño se
+        // sabe dónde caen el borde derecho y el inferior.
         if (fundirBordes)
         {
-            OpacityMask = Mascara(new Point(Fundido, 0));
-            _capa.OpacityMask = Mascara(new Point(0, Fundido));
+            SizeChanged += (_, e) =>
+            {
+                OpacityMask = Mascara(new Point(e.NewSize.Width, 0));
+                _capa.OpacityMask = Mascara(new Point(0, e.NewSize.Height));
+            };
         }
 
         Children.Add(_capa);
@@ -90,9 +94,11 @@ public sealed class AuroraDeFondo : Grid
         };
     }
 
-    // Degradado de transparente a opaco desde el origen hasta "fin", en píxeles.
+    // Degradado de transparente a opaco en los primeros "Fundido" píxeles desde el origen hasta
+    // "fin", y de vuelta a transparente en los últimos.
     private static LinearGradientBrush Mascara(Point fin)
     {
+        var borde = Math.Min(0.5, Fundido / Math.Max(1, fin.X + fin.Y));
         var mascara = new LinearGradientBrush
         {
             MappingMode = BrushMappingMode.Absolute,
@@ -100,7 +106,9 @@ public sealed class AuroraDeFondo : Grid
             EndPoint = fin,
         };
         mascara.GradientStops.Add(new GradientStop(Argb(0, 0, 0, 0), 0));
-        mascara.GradientStops.Add(new GradientStop(Argb(255, 0, 0, 0), 1));
+        mascara.GradientStops.Add(new GradientStop(Argb(255, 0, 0, 0), borde));
+        mascara.GradientStops.Add(new GradientStop(Argb(255, 0, 0, 0), 1 - borde));
+        mascara.GradientStops.Add(new GradientStop(Argb(0, 0, 0, 0), 1));
         return mascara;
     }
 
