@@ -3,28 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using SysaDex.Gui.Nucleo;
 
-namespace SysaDex.Modulo.MonitorRed {
-	internal sealed record DatoFicha
-	{
-		public DatoFicha(string Etiqueta, string Valor, TonoDato Tono = TonoDato.Normal, bool Mono = false, string? Tooltip = null)
-		{
-			this.Etiqueta = Etiqueta;
-			this.Valor = Valor;
-			this.Tono = Tono;
-			this.Mono = Mono;
-			this.Tooltip = Tooltip;
-		}
+namespace SysaDex.Modulo.MonitorRed;
 
-		public string Etiqueta { get; init; }
-
-		public string Valor { get; init; }
-
-		public TonoDato Tono { get; init; }
-
-		public bool Mono { get; init; }
-
-		public string? Tooltip { get; init; }
-}
+internal sealed record DatoFicha(string Etiqueta, string Valor, TonoDato Tono = TonoDato.Normal, bool Mono = false, string? Tooltip = null);
 
 internal sealed record GrupoFicha(string Titulo, IReadOnlyList<DatoFicha> Datos);
 
@@ -191,5 +172,4 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
             => ModuloMonitorRed.HaceCuanto(utc, ahoraUtc);
     }
 
-}
 }
