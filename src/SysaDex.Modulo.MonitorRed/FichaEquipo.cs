@@ -110,12 +110,12 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
         // lo otro: es "no hay", y además definitiva hasta que alguien ponga firmas.
         string texto = firmas == 0
             ? "Ninguna instalada"
-            : "v" + firmas.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            : "v" + firmas.ToString(CultureInfo.InvariantCulture);
         if (d.VersionReglas is int reglas)
         {
             texto += reglas == 0
                 ? " · reglas: ninguna"
-                : " · reglas v" + reglas.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                : " · reglas v" + reglas.ToString(CultureInfo.InvariantCulture);
         }
         return texto;
     }
@@ -144,9 +144,9 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
         {
             var p = x.Split('.');
             return p.Length == 3
-                && int.TryParse(p[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int a)
-                && int.TryParse(p[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int b)
-                && int.TryParse(p[2], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int c)
+                && int.TryParse(p[0], NumberStyles.None, CultureInfo.InvariantCulture, out int a)
+                && int.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out int b)
+                && int.TryParse(p[2], NumberStyles.None, CultureInfo.InvariantCulture, out int c)
                 ? (a, b, c) : null;
         }
         (int A, int B, int C)? Revisada = Partes(v), rev = Partes(vigente);
