@@ -149,8 +149,8 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
                 && int.TryParse(p[2], NumberStyles.None, CultureInfo.InvariantCulture, out int c)
                 ? (a, b, c) : null;
         }
-        (int A, int B, int C)? Revisada = Partes(v), rev = Partes(vigente);
-        return Revisada is not null && rev is not null && Revisada.Value.CompareTo(rev.Value) < 0;
+        (int A, int B, int C)? partesAgente = Partes(v), partesVigente = Partes(vigente);
+        return partesAgente is not null && partesVigente is not null && partesAgente.Value.CompareTo(partesVigente.Value) < 0;
     }
 
     /// <summary>
