@@ -46,7 +46,7 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
         };
         var agente = new DatoFicha("Versión del agente", TextoAgente(detalle),
             AgenteDesactualizado(detalle) ? TonoDato.Aviso : TonoDato.Normal);
-        var contacto = new DatoFicha("Último contacto", Mod.HaceCuanto(equipo.UltimaConexion, ahoraUtc));
+        var contacto = new DatoFicha("Último contacto", ModuloMonitorRed.HaceCuanto(equipo.UltimaConexion, ahoraUtc));
 
         var resumen = new[]
         {
@@ -72,7 +72,7 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
             new GrupoFicha("Protección", new[]
             {
                 proteccion,
-                DelAgente("Último escaneo", d => d.UltimoEscaneo is DateTime e ? Mod.HaceCuanto(e, ahoraUtc) : null),
+                DelAgente("Último escaneo", d => d.UltimoEscaneo is DateTime e ? ModuloMonitorRed.HaceCuanto(e, ahoraUtc) : null),
                 new DatoFicha("Firmas", TextoFirmas(detalle), detalle?.VersionFirmas == 0 ? TonoDato.Aviso : TonoDato.Normal),
                 agente,
             }),
@@ -89,7 +89,7 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
         var cierre = new List<string>();
         if (detalle?.EstadoReportadoEn is DateTime reportado)
         {
-            cierre.Add("Último reporte del agente: " + Mod.HaceCuanto(reportado, ahoraUtc) + ".");
+            cierre.Add("Último reporte del agente: " + ModuloMonitorRed.HaceCuanto(reportado, ahoraUtc) + ".");
         }
         if (detalle is not null && detalle.VersionFirmas is null)
         {
@@ -165,11 +165,4 @@ internal sealed record FichaEquipo(IReadOnlyList<DatoFicha> Resumen, IReadOnlyLi
             : char.ToUpper(s[0], Es) + s[1..];
 
     private static readonly CultureInfo Es = CultureInfo.GetCultureInfo("es-CO");
-
-    private static class Mod
-    {
-        internal static string HaceCuanto(DateTime utc, DateTime ahoraUtc)
-            => ModuloMonitorRed.HaceCuanto(utc, ahoraUtc);
-    }
-
 }
