@@ -387,12 +387,12 @@ public sealed partial class ModuloMonitorRed : IModulo
 
         void MostrarIncidente(IncidenteRed i)
         {
-            var con = ConstructorFicha.Construir(i.Ruta, i.Gravedad, i.Metodo, i.Accion, i.Referencia, i.Fecha, abierto?.NombrePc, i.Ficha);
+            var ficha = ConstructorFicha.Construir(i.Ruta, i.Gravedad, i.Metodo, i.Accion, i.Referencia, i.Fecha, abierto?.NombrePc, i.Ficha);
             // Abierto desde este equipo: nombrarlo en vez del genérico "Volver al equipo".
             botonVolverIncidente.Content = "‹ " + (abierto?.NombrePc ?? "Equipo");
             AutomationProperties.SetName(botonVolverIncidente, "Volver a " + (abierto?.NombrePc ?? "el equipo"));
             contenidoIncidente.Children.Clear();
-            contenidoIncidente.Children.Add(VistaFicha.Crear(con, null, null));
+            contenidoIncidente.Children.Add(VistaFicha.Crear(ficha, null, null));
             vistaDetalle.Visibility = Visibility.Collapsed;
             vistaIncidente.Visibility = Visibility.Visible;
             DesplazarArriba(vistaIncidente);
