@@ -622,8 +622,7 @@ public sealed partial class ModuloMonitorRed : IModulo
                 boton.SetResourceReference(FrameworkElement.StyleProperty, "FilaTabla");
                 AutomationProperties.SetName(boton, equipo.NombrePc);
                 AutomationProperties.SetAutomationId(boton, "red_equipo_" + equipo.Hwid);
-                var capturado = equipo;
-                boton.Click += (_, _) => AbrirEquipo(capturado);
+                boton.Click += (_, _) => AbrirEquipo(equipo);
                 filas.Children.Add(boton);
             }
         }
@@ -667,9 +666,8 @@ public sealed partial class ModuloMonitorRed : IModulo
                 var botonAprobar = BotonSimple(esEliminacion ? "Aprobar eliminación" : "Aprobar restauración", "red_revision_aprobar_" + r.Id);
                 botonAprobar.Margin = new Thickness(0, 0, 8, 0);
                 var botonRechazar = BotonSimple("Rechazar", "red_revision_rechazar_" + r.Id);
-                var capturada = r;
-                botonAprobar.Click += (_, _) => bus.Publicar(new SolicitarAprobarRevision(capturada.Id, capturada.Tipo, capturada.NombrePc ?? capturada.EquipoHwid, capturada.Ruta ?? "(ruta desconocida)"));
-                botonRechazar.Click += (_, _) => bus.Publicar(new SolicitarRechazarRevision(capturada.Id, capturada.Tipo, capturada.NombrePc ?? capturada.EquipoHwid));
+                botonAprobar.Click += (_, _) => bus.Publicar(new SolicitarAprobarRevision(r.Id, r.Tipo, r.NombrePc ?? r.EquipoHwid, r.Ruta ?? "(ruta desconocida)"));
+                botonRechazar.Click += (_, _) => bus.Publicar(new SolicitarRechazarRevision(r.Id, r.Tipo, r.NombrePc ?? r.EquipoHwid));
                 var acciones = new StackPanel { Orientation = Orientation.Horizontal, Children = { botonAprobar, botonRechazar } };
                 var fila = new StackPanel { Margin = new Thickness(0, 0, 0, 14), Children = { titulo, ruta, explicacion, acciones } };
                 filasRevisiones.Children.Add(fila);
@@ -696,9 +694,8 @@ public sealed partial class ModuloMonitorRed : IModulo
                 var aprobar = BotonSimple("Aprobar", "red_aprobar_" + s.Id);
                 aprobar.Margin = new Thickness(0, 0, 8, 0);
                 var rechazar = BotonSimple("Rechazar", "red_rechazar_" + s.Id);
-                var capturada = s;
-                aprobar.Click += (_, _) => bus.Publicar(new SolicitarAprobarSolicitud(capturada.Id, capturada.NombrePc));
-                rechazar.Click += (_, _) => bus.Publicar(new SolicitarRechazarSolicitud(capturada.Id, capturada.NombrePc));
+                aprobar.Click += (_, _) => bus.Publicar(new SolicitarAprobarSolicitud(s.Id, s.NombrePc));
+                rechazar.Click += (_, _) => bus.Publicar(new SolicitarRechazarSolicitud(s.Id, s.NombrePc));
                 var acciones = new StackPanel { Orientation = Orientation.Horizontal, Children = { aprobar, rechazar } };
                 var fila = new StackPanel { Margin = new Thickness(0, 0, 0, 12), Children = { titulo, datos, acciones } };
                 filasSolicitudes.Children.Add(fila);
