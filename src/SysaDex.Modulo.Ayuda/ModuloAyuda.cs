@@ -227,8 +227,8 @@ public sealed class ModuloAyuda : IModulo
         };
         RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
 
-        var (fila, version2) = Dato("Aplicación", version);
-        var (fila2, servicio) = Dato("Servicio de este equipo", "Consultando…");
+        var (filaAplicacion, _) = Dato("Aplicación", version);
+        var (filaServicio, servicio) = Dato("Servicio de este equipo", "Consultando…");
 
         var copy = Texto(12, "Brocha.Texto.Secundario");
         copy.Text = "© 2026 SysaDex. Todos los derechos reservados.";
@@ -236,8 +236,8 @@ public sealed class ModuloAyuda : IModulo
 
         var contenido = new StackPanel { Margin = new Thickness(18) };
         contenido.Children.Add(logo);
-        contenido.Children.Add(fila);
-        contenido.Children.Add(fila2);
+        contenido.Children.Add(filaAplicacion);
+        contenido.Children.Add(filaServicio);
         contenido.Children.Add(copy);
 
         bus.Suscribir<ActualizacionProgramaActualizada>(a =>
@@ -423,7 +423,7 @@ public sealed class ModuloAyuda : IModulo
         var t = new TextBlock { Text = texto, FontSize = 11.5, FontWeight = FontWeights.SemiBold };
         t.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Texto.Secundario");
         var pildora = new Border { CornerRadius = new CornerRadius(11), Padding = new Thickness(10, 2, 10, 2), Child = t };
-        pildora.Background = new SolidColorBrush((Color)Application.Current.FindResource("Color.Pildora.Neutro")!);
+        pildora.Background = new SolidColorBrush((Color)Application.Current.FindResource("Color.Pildora.Neutro"));
         return pildora;
     }
 }
