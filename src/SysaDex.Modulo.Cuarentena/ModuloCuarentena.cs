@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -101,7 +102,7 @@ public sealed class ModuloCuarentena : IModulo
             Width = 280,
             ToolTip = "Buscar archivo, método o referencia"
         };
-        AutomationProperties(buscar, "Buscar");
+        AutomationProperties.SetName(buscar, "Buscar");
         // La lupa va dentro de la caja sin quitarle los clics.
         Viewbox lupa = Icono("Icono.Search", 16, "Brocha.Texto.Terciario");
         lupa.IsHitTestVisible = false;
@@ -131,9 +132,9 @@ public sealed class ModuloCuarentena : IModulo
         };
 
         comboGravedad = new ComboBox { ItemsSource = new[] { "Toda gravedad", "Crítico", "Alto", "Medio", "Bajo" }, SelectedIndex = 0, MinWidth = 220 };
-        AutomationProperties(comboGravedad, "Filtrar por gravedad");
+        AutomationProperties.SetName(comboGravedad, "Filtrar por gravedad");
         comboFecha = new ComboBox { ItemsSource = new[] { "Cualquier fecha", "Últimos 7 días", "Últimos 30 días" }, SelectedIndex = 0, MinWidth = 220 };
-        AutomationProperties(comboFecha, "Filtrar por fecha");
+        AutomationProperties.SetName(comboFecha, "Filtrar por fecha");
         var quitarFiltros = new Button
         {
             Content = "Quitar filtros",
@@ -205,9 +206,9 @@ public sealed class ModuloCuarentena : IModulo
         botonEliminarSel = BotonPequeno("Eliminar", primario: false);
         botonEliminarSel.IsEnabled = false;
         botonEliminarSel.SetResourceReference(FrameworkElement.StyleProperty, "BotonPeligro");
-        AutomationProperties(casillaTodo, "Seleccionar todo lo que está en cuarentena");
-        AutomationProperties(botonRestaurarSel, "Restaurar los archivos elegidos");
-        AutomationProperties(botonEliminarSel, "Eliminar los archivos elegidos");
+        AutomationProperties.SetName(casillaTodo, "Seleccionar todo lo que está en cuarentena");
+        AutomationProperties.SetName(botonRestaurarSel, "Restaurar los archivos elegidos");
+        AutomationProperties.SetName(botonEliminarSel, "Eliminar los archivos elegidos");
         barraSeleccion = new WrapPanel { Margin = new(4, 0, 0, 8), Visibility = Visibility.Collapsed };
         barraSeleccion.Children.Add(casillaTodo);
         barraSeleccion.Children.Add(botonRestaurarSel);
@@ -292,7 +293,7 @@ public sealed class ModuloCuarentena : IModulo
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new(0, 0, 0, 14), Cursor = Cursors.Hand,
             };
             volver.SetResourceReference(Control.ForegroundProperty, "Brocha.Texto.Secundario");
-            AutomationProperties(volver, "Volver a la lista de Cuarentena");
+            AutomationProperties.SetName(volver, "Volver a la lista de Cuarentena");
             volver.Click += (_, _) => { fichaAbiertaId = null; AbrirFicha(); };
 
             Button restaurar = BotonConIcono("Icono.Undo", "Restaurar y permitir", null);
@@ -393,7 +394,7 @@ public sealed class ModuloCuarentena : IModulo
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new(0, 4, 0, 0), Cursor = Cursors.Hand,
             };
             verFicha.SetResourceReference(Control.ForegroundProperty, "Brocha.Acento");
-            AutomationProperties(verFicha, "Ver la ficha completa de " + EstadoInicio.NombreCorto(item.RutaArchivoLocal, 40));
+            AutomationProperties.SetName(verFicha, "Ver la ficha completa de " + EstadoInicio.NombreCorto(item.RutaArchivoLocal, 40));
             verFicha.Click += (_, _) => { fichaAbiertaId = item.Id; AbrirFicha(); };
             contenido.Children.Add(verFicha);
 
@@ -434,7 +435,7 @@ public sealed class ModuloCuarentena : IModulo
                     VerticalAlignment = VerticalAlignment.Center, Width = 22,
                     Margin = new(4, 0, 4, 0),
                 };
-                AutomationProperties(casilla, "Elegir " + EstadoInicio.NombreCorto(item.RutaArchivoLocal, 38));
+                AutomationProperties.SetName(casilla, "Elegir " + EstadoInicio.NombreCorto(item.RutaArchivoLocal, 38));
                 var id = item.Id;
                 casilla.Click += (_, _) => { if (casilla.IsChecked == true) seleccion.Add(id); else seleccion.Remove(id); alCambiar(); };
                 casillasFila[id] = casilla;
@@ -586,7 +587,7 @@ public sealed class ModuloCuarentena : IModulo
         boton.SetResourceReference(FrameworkElement.StyleProperty, "FilaTabla");
 
         if (elegida) boton.SetResourceReference(Control.BackgroundProperty, "Brocha.Wash.Alto");
-        AutomationProperties(boton, EstadoInicio.NombreCorto(item.RutaArchivoLocal, 38) + ", " + FiltroCuarentena.NombreGravedad(item.NivelGravedad));
+        AutomationProperties.SetName(boton, EstadoInicio.NombreCorto(item.RutaArchivoLocal, 38) + ", " + FiltroCuarentena.NombreGravedad(item.NivelGravedad));
         boton.Click += (_, _) => alElegir();
         return boton;
     }
@@ -617,8 +618,8 @@ public sealed class ModuloCuarentena : IModulo
         botonOmitirSel.IsEnabled = false;
         var botonConfirmarSel = BotonPequeno("Confirmar elegidas", primario: true);
         botonConfirmarSel.IsEnabled = false;
-        AutomationProperties(botonOmitirSel, "Omitir las detecciones elegidas (no son amenazas)");
-        AutomationProperties(botonConfirmarSel, "Confirmar las detecciones elegidas (enviarlas a cuarentena)");
+        AutomationProperties.SetName(botonOmitirSel, "Omitir las detecciones elegidas (no son amenazas)");
+        AutomationProperties.SetName(botonConfirmarSel, "Confirmar las detecciones elegidas (enviarlas a cuarentena)");
         var accionesSeleccion = new WrapPanel { Margin = new(0, 0, 0, 6) };
         accionesSeleccion.Children.Add(casillaTodo);
         accionesSeleccion.Children.Add(botonOmitirSel);
@@ -660,7 +661,7 @@ public sealed class ModuloCuarentena : IModulo
         };
         tarjeta.SetResourceReference(Border.BackgroundProperty, "Brocha.Panel");
         tarjeta.SetResourceReference(Border.BorderBrushProperty, "Brocha.Advertencia");
-        AutomationProperties(tarjeta, "En revisión");
+        AutomationProperties.SetName(tarjeta, "En revisión");
 
         StackPanel seccion = new() { Visibility = Visibility.Collapsed }; // Se revela al tener algo
         seccion.Children.Add(tarjeta);
@@ -822,7 +823,7 @@ public sealed class ModuloCuarentena : IModulo
         {
             VerticalAlignment = VerticalAlignment.Top, Margin = new(0, 2, 10, 0)
         };
-        AutomationProperties(casilla, "Seleccionar la carpeta " + etiqueta);
+        AutomationProperties.SetName(casilla, "Seleccionar la carpeta " + etiqueta);
         casilla.Click += (_, _) => alMarcar(casilla.IsChecked == true);
         registrar(casilla);
 
@@ -881,7 +882,7 @@ public sealed class ModuloCuarentena : IModulo
         {
             VerticalAlignment = VerticalAlignment.Top, Margin = new(0, 2, 10, 0)
         };
-        AutomationProperties(casilla, "Seleccionar " + item.Ruta);
+        AutomationProperties.SetName(casilla, "Seleccionar " + item.Ruta);
         casilla.Click += (_, _) => alMarcar(casilla.IsChecked == true);
 
         var archivo = new TextBlock { Text = item.Ruta, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
@@ -894,7 +895,7 @@ public sealed class ModuloCuarentena : IModulo
 
         var botonOmitir = BotonPequeno("Omitir", primario: false);
         botonOmitir.ToolTip = "Omitir (no es una amenaza)";
-        AutomationProperties(botonOmitir, "Omitir (no es una amenaza)");
+        AutomationProperties.SetName(botonOmitir, "Omitir (no es una amenaza)");
         botonOmitir.Click += (_, _) => bus.Publicar(new SolicitarOmitirDeteccion(item.Id, item.HashSha256));
         var botonConfirmar = BotonPequeno("Confirmar ahora", primario: true);
         botonConfirmar.Click += (_, _) => bus.Publicar(new SolicitarConfirmarDeteccion(item.Id));
@@ -948,9 +949,9 @@ public sealed class ModuloCuarentena : IModulo
         estado.Margin = new(0, 0, 0, 10);
 
         var comboTipo = new ComboBox { ItemsSource = TiposExclusion, SelectedIndex = 0, Width = 120, Margin = new(0, 0, 8, 8) };
-        AutomationProperties(comboTipo, "Tipo de exclusión");
+        AutomationProperties.SetName(comboTipo, "Tipo de exclusión");
         var campoValor = new TextBox { Width = 240, MinHeight = 34, Margin = new(0, 0, 8, 8) };
-        AutomationProperties(campoValor, "Valor de la exclusión");
+        AutomationProperties.SetName(campoValor, "Valor de la exclusión");
         var ayuda = Texto(12, "Brocha.Texto.Secundario");
         ayuda.Text = TextosExclusion.Ayuda(TiposExclusion[0]);
         ayuda.Margin = new(0, 8, 0, 0);
@@ -1006,7 +1007,7 @@ public sealed class ModuloCuarentena : IModulo
                 detalle.Text = $"{LimpiarTexto(exclusion.Tipo, 20)} · {LimpiarTexto(exclusion.Origen, 20)} · {(string.IsNullOrEmpty(exclusion.CreadoPor) ? "—" : LimpiarTexto(exclusion.CreadoPor, 30))} · {cuando}";
                 var texto = new StackPanel { Margin = new(0, 0, 12, 0), Children = { valor, detalle } };
                 var quitar = new Button { Content = "Quitar", Padding = new(12, 4, 12, 4), MinHeight = 28, VerticalAlignment = VerticalAlignment.Center };
-                AutomationProperties(quitar, "Quitar la exclusión " + LimpiarTexto(exclusion.Valor, 40));
+                AutomationProperties.SetName(quitar, "Quitar la exclusión " + LimpiarTexto(exclusion.Valor, 40));
                 quitar.Click += (_, _) => bus.Publicar(new SolicitarEliminarExclusion(exclusion.Id));
                 var fila = new Grid { Margin = new(12, 8, 12, 8) };
                 fila.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
@@ -1038,9 +1039,6 @@ public sealed class ModuloCuarentena : IModulo
         if (texto.Length <= maximo) return texto;
         return texto.Substring(0, maximo - 1) + "…";
     }
-
-    private static void AutomationProperties(DependencyObject o, string nombre) =>
-        System.Windows.Automation.AutomationProperties.SetName(o, nombre);
 
     private static TextBlock Texto(double tamano, string clave)
     {
@@ -1083,7 +1081,7 @@ public sealed class ModuloCuarentena : IModulo
             FontSize = 10.5
         };
         boton.SetResourceReference(Control.ForegroundProperty, "Brocha.Texto.Terciario");
-        AutomationProperties(boton, "Ordenar por " + texto.ToLowerInvariant());
+        AutomationProperties.SetName(boton, "Ordenar por " + texto.ToLowerInvariant());
         return boton;
     }
 
@@ -1209,7 +1207,7 @@ public sealed class ModuloCuarentena : IModulo
             Padding = new(12, 3, 12, 3),
             MinHeight = 26, HorizontalAlignment = HorizontalAlignment.Left, Margin = new(0, -6, 0, 0),
         };
-        AutomationProperties(copiar, "Copiar la referencia de soporte");
+        AutomationProperties.SetName(copiar, "Copiar la referencia de soporte");
         copiar.Click += (_, _) =>
         {
             try { Clipboard.SetText(valor); copiar.Content = "Copiado"; }
