@@ -262,8 +262,8 @@ public sealed class ModuloCuarentena : IModulo
             int n = seleccion.Count;
             botonRestaurarSel.Content = n > 0 ? $"Restaurar ({n})" : "Restaurar";
             botonEliminarSel.Content = n > 0 ? $"Eliminar ({n})" : "Eliminar";
-            botonRestaurarSel.IsEnabled = botonEliminarSel.IsEnabled = n > 0 && n <= 200;
-            ayudaLote.Text = n > 200
+            botonRestaurarSel.IsEnabled = botonEliminarSel.IsEnabled = n > 0 && n <= CuarentenaEnLote.Maximo;
+            ayudaLote.Text = n > CuarentenaEnLote.Maximo
                 ? $"Puedes restaurar o eliminar hasta 200 a la vez; ahora hay {n} elegidos."
                 : "";
             ayudaLote.Visibility = ayudaLote.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -699,9 +699,9 @@ public sealed class ModuloCuarentena : IModulo
             int n = seleccion.Count;
             botonOmitirSel.Content = n > 0 ? $"Omitir elegidas ({n})" : "Omitir elegidas";
             botonConfirmarSel.Content = n > 0 ? $"Confirmar elegidas ({n})" : "Confirmar elegidas";
-            botonOmitirSel.IsEnabled = n > 0 && n <= 200;
+            botonOmitirSel.IsEnabled = n > 0 && n <= AgrupadoDeRetenidas.MaxOmitirPorVez;
             botonConfirmarSel.IsEnabled = n > 0;
-            ayudaSeleccion.Text = n > 200
+            ayudaSeleccion.Text = n > AgrupadoDeRetenidas.MaxOmitirPorVez
                 ? $"Para omitir puedes elegir hasta 200 a la vez; ahora hay {n}. Confirmar no tiene ese límite."
                 : "";
             ayudaSeleccion.Visibility = ayudaSeleccion.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -843,7 +843,7 @@ public sealed class ModuloCuarentena : IModulo
         botonIgnorarLote.Click += (_, _) => bus.Publicar(new SolicitarOmitirLote(grupo.Items));
 
         // El servidor omite como mucho 200 por lote.
-        if (grupo.Items.Count > 200)
+        if (grupo.Items.Count > AgrupadoDeRetenidas.MaxOmitirPorVez)
         {
             botonIgnorarLote.IsEnabled = false;
             botonIgnorarLote.ToolTip = "Para omitir puedes elegir hasta 200 a la vez: usa las casillas.";
