@@ -223,7 +223,7 @@ public sealed class ModuloCuarentena : IModulo
         {
             foreach (IncidenteCuarentena i in listaActual) seleccion.Add(i.Id);
         }
-        casillaTodo.Click += (_, _) => { if (casillaTodo.IsChecked == true) MarcarTodo(); else foreach (IncidenteCuarentena i in listaActual) seleccion.Remove(i.Id); alCambiar(); };
+        casillaTodo.Click += (_, _) => { if (casillaTodo.IsChecked == true) MarcarTodo(); else foreach (IncidenteCuarentena i in listaActual) seleccion.Remove(i.Id); AlCambiarSeleccion(); };
         botonRestaurarSel.Click += (_, _) => bus.Publicar(new SolicitarRestaurarLote(todos.Where(i => seleccion.Contains(i.Id)).Select(i => i.Id).ToList()));
         botonEliminarSel.Click += (_, _) => bus.Publicar(new SolicitarEliminarLote(todos.Where(i => seleccion.Contains(i.Id)).Select(i => i.Id).ToList()));
 
@@ -250,7 +250,7 @@ public sealed class ModuloCuarentena : IModulo
         modulo.Children.Add(vistaFicha);
 
         // Recalcula las casillas y la barra de lote según lo elegido.
-        void alCambiar()
+        void AlCambiarSeleccion()
         {
             seleccion.IntersectWith(todos.Select(i => i.Id));
             foreach ((string id, CheckBox casilla) in casillasFila)
@@ -437,7 +437,7 @@ public sealed class ModuloCuarentena : IModulo
                 };
                 AutomationProperties.SetName(casilla, "Elegir " + EstadoInicio.NombreCorto(item.RutaArchivoLocal, 38));
                 var id = item.Id;
-                casilla.Click += (_, _) => { if (casilla.IsChecked == true) seleccion.Add(id); else seleccion.Remove(id); alCambiar(); };
+                casilla.Click += (_, _) => { if (casilla.IsChecked == true) seleccion.Add(id); else seleccion.Remove(id); AlCambiarSeleccion(); };
                 casillasFila[id] = casilla;
 
                 var linea = new DockPanel();
@@ -447,7 +447,7 @@ public sealed class ModuloCuarentena : IModulo
                 cuerpo.Children.Add(linea);
             }
 
-            alCambiar();
+            AlCambiarSeleccion();
 
             vacio.Text = todos.Count == 0 && !hayError ? "No hay nada en cuarentena."
                 : visibles.Count == 0 ? "Ninguno coincide con la búsqueda o los filtros." : "";
@@ -530,7 +530,7 @@ public sealed class ModuloCuarentena : IModulo
             rejilla.Dispatcher.Invoke(delegate
             {
                 estado.Text = (e.Exito ? "✓ " : "✗ ") + e.Mensaje;
-                if (e.Exito) { seleccion.Clear(); alCambiar(); }
+                if (e.Exito) { seleccion.Clear(); AlCambiarSeleccion(); }
             }));
 
         // Así el usuario ve el nombre del equipo y no el código.
@@ -601,12 +601,12 @@ public sealed class ModuloCuarentena : IModulo
         titulo.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Texto.Principal");
         var aviso = Texto(12, "Brocha.Texto.Secundario");
         aviso.Text = "Detecciones de un análisis, retenidas (fuera del disco) mientras decides. Si no decides, pasan a cuarentena solas cuando venza el plazo.";
-        var agrupar = new Button
+        var verDetalle = new Button
         {
             Content = "Ver más detalle", Margin = new(16, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             Padding = new(14, 6, 14, 6),
         };
-        agrupar.SetResourceReference(FrameworkElement.StyleProperty, "BotonPrimario");
+        verDetalle.SetResourceReference(FrameworkElement.StyleProperty, "BotonPrimario");
 
         var lista = new StackPanel();
         var paginasPanel = new ContentControl { Focusable = false, IsTabStop = false };
@@ -647,9 +647,9 @@ public sealed class ModuloCuarentena : IModulo
 
         var encabezado = new DockPanel
         {
-            Children = { agrupar, cuerpo }
+            Children = { verDetalle, cuerpo }
         };
-        DockPanel.SetDock(agrupar, Dock.Right);
+        DockPanel.SetDock(verDetalle, Dock.Right);
 
         var tarjeta = new Border
         {
@@ -682,7 +682,7 @@ public sealed class ModuloCuarentena : IModulo
         Dictionary<long, CheckBox> casillasFila = new();
         List<(CheckBox casilla, IReadOnlyList<DeteccionRetenida> items)> casillasGrupo = new();
 
-        void Cambiar()
+        void AlCambiarSeleccion()
         {
             foreach (KeyValuePair<long, CheckBox> par in casillasFila)
                 par.Value.IsChecked = seleccion.Contains(par.Key);
@@ -711,7 +711,7 @@ public sealed class ModuloCuarentena : IModulo
         {
             foreach (DeteccionRetenida d in cuales)
                 if (marcar) seleccion.Add(d.Id); else seleccion.Remove(d.Id);
-            Cambiar();
+            AlCambiarSeleccion();
         }
 
         /// Pinta las filas de la página corriente, agrupadas por carpeta.
@@ -747,13 +747,13 @@ public sealed class ModuloCuarentena : IModulo
 
             paginasPanel.Content = Paginacion.Barra(pagina, Paginacion.TotalPaginas(ordenadas.Count, FilasPorPaginaRevision),
                 p => { pagina = p; Pintar(); panel.IrArriba(); });
-            Cambiar();
+            AlCambiarSeleccion();
         }
 
         casillaTodo.Click += (_, _) => Marcar(items, casillaTodo.IsChecked == true);
         botonOmitirSel.Click += (_, _) => bus.Publicar(new SolicitarOmitirLote(items.Where(i => seleccion.Contains(i.Id)).ToList()));
         botonConfirmarSel.Click += (_, _) => bus.Publicar(new SolicitarConfirmarLote(items.Where(i => seleccion.Contains(i.Id)).Select(i => i.Id).ToList()));
-        agrupar.Click += (_, _) => { panelAbierto = true; Pintar(); bus.Publicar(new SolicitarMostrarCuadro(panel, () => { panelAbierto = false; filas.Clear(); })); };
+        verDetalle.Click += (_, _) => { panelAbierto = true; Pintar(); bus.Publicar(new SolicitarMostrarCuadro(panel, () => { panelAbierto = false; filas.Clear(); })); };
         bus.Suscribir<RetencionesActualizadas>(e => seccion.Dispatcher.Invoke(delegate
         {
             if (e.Error != null) return;
@@ -1094,19 +1094,19 @@ public sealed class ModuloCuarentena : IModulo
     private static Grid FilaColumnas()
     {
         // El nombre se queda con el espacio flexible; el resto tiene ancho fijo.
-        Grid g = new();
-        g.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star), MinWidth = 90 });
-        g.ColumnDefinitions.Add(new() { Width = new GridLength(120) });
-        g.ColumnDefinitions.Add(new() { Width = new GridLength(92) });
-        g.ColumnDefinitions.Add(new() { Width = new GridLength(92) });
-        return g;
+        Grid fila = new();
+        fila.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star), MinWidth = 90 });
+        fila.ColumnDefinitions.Add(new() { Width = new GridLength(120) });
+        fila.ColumnDefinitions.Add(new() { Width = new GridLength(92) });
+        fila.ColumnDefinitions.Add(new() { Width = new GridLength(92) });
+        return fila;
     }
 
-    private static void AñadirColumna(Grid g, int columna, UIElement e)
+    private static void AñadirColumna(Grid fila, int columna, UIElement elemento)
     {
-        if (e is FrameworkElement fe) fe.Margin = new(0, 0, 10, 0); // Aire entre columnas
-        Grid.SetColumn(e, columna);
-        g.Children.Add(e);
+        if (elemento is FrameworkElement fe) fe.Margin = new(0, 0, 10, 0); // Aire entre columnas
+        Grid.SetColumn(elemento, columna);
+        fila.Children.Add(elemento);
     }
 
     // Icono monocromo de los recursos de la aplicación.
@@ -1190,11 +1190,11 @@ public sealed class ModuloCuarentena : IModulo
 
     private static StackPanel Dato(string etiqueta, string valor)
     {
-        var l = new TextBlock { Text = etiqueta, FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 10.5 };
-        l.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Texto.Terciario");
+        var et = new TextBlock { Text = etiqueta, FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 10.5 };
+        et.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Texto.Terciario");
         var v = new TextBlock { Text = LimpiarTexto(valor, 300), FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new(0, 2, 0, 12) };
         v.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Texto.Principal");
-        return new() { Children = { l, v } };
+        return new() { Children = { et, v } };
     }
 
     // Dato con botón de copiar, para lo que se suele pegar al pedir soporte.
