@@ -457,8 +457,7 @@ public sealed class ModuloCuarentena : IModulo
 
             paginas.Content = Paginacion.Barra(pagina, Paginacion.TotalPaginas(visibles.Count, FilasPorPagina), p => { pagina = p; Refrescar(); });
 
-            IncidenteCuarentena? final = visibles.FirstOrDefault(i => i.Id == seleccionadoId);
-            AbrirDetalle(final);
+            AbrirDetalle(visibles.FirstOrDefault(i => i.Id == seleccionadoId));
 
             // El número junto a "Filtros" cuenta los que están activos.
             int activos = criterio.FiltrosActivos;
@@ -867,13 +866,11 @@ public sealed class ModuloCuarentena : IModulo
         };
         DockPanel.SetDock(casilla, Dock.Left);
 
-        var cabecera = new StackPanel
+        return new StackPanel
         {
             Margin = new(0, 14, 0, 8),
             Children = { control, new StackPanel { Margin = new(26, 0, 0, 0), Children = { botonesGrupo } } }
         };
-
-        return cabecera;
     }
 
     private static (Grid fila, TextBlock cuentaRegresiva, CheckBox casilla) CrearFilaRevision(DeteccionRetenida item, IBusDeEventos bus, Action<bool> alMarcar)
