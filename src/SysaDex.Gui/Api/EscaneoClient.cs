@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SysaDex.Gui.Nucleo;
-using Registro = SysaDex.Gui.Registro;
 
 namespace SysaDex.Gui.Api;
 

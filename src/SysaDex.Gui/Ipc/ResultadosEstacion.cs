@@ -1,7 +1,3 @@
-using System.IO.Pipes;
-using System.Buffers;
-using System.Text.Json;
-
 namespace SysaDex.Gui.Ipc;
 
 public sealed record ResultadoEscaneo(bool Iniciado, string Error);
