@@ -7,7 +7,7 @@ namespace SysaDex.Gui;
 
 internal sealed class AvisoRansomware
 {
-    private readonly System.Windows.Window _ventana;
+    private readonly Window _ventana;
     private readonly AgenteIpcClient _agente;
     private readonly Func<bool> _hayCuadro;
     private readonly Action<FrameworkElement, Action> _mostrar;
@@ -24,7 +24,7 @@ internal sealed class AvisoRansomware
     internal PanelRansomware? Panel { get; private set; }
 
     internal AvisoRansomware(
-        System.Windows.Window ventana,
+        Window ventana,
         AgenteIpcClient agente,
         Func<bool> hayCuadro,
         Action<FrameworkElement, Action> mostrar,

@@ -7,11 +7,11 @@ namespace SysaDex.Gui;
 
 internal static class CapaSobreVentana
 {
-    internal static void Preparar(System.Windows.Window cuadro, FrameworkElement tarjeta, Action cancelar)
+    internal static void Preparar(Window cuadro, FrameworkElement tarjeta, Action cancelar)
     {
         cuadro.SetResourceReference(FrameworkElement.StyleProperty, "CapaSysaDex");
-        tarjeta.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-        tarjeta.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        tarjeta.HorizontalAlignment = HorizontalAlignment.Center;
+        tarjeta.VerticalAlignment = VerticalAlignment.Center;
         cuadro.SizeToContent = SizeToContent.WidthAndHeight;
         cuadro.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         cuadro.SourceInitialized += (_, _) => Cubrir(cuadro);
@@ -19,14 +19,14 @@ internal static class CapaSobreVentana
         cuadro.MouseLeftButtonDown += (_, e) =>
         {
             if (cuadro.Owner is null) return;
-            System.Windows.Point p = e.GetPosition(tarjeta);
+            Point p = e.GetPosition(tarjeta);
             if (p.X >= 0 && p.Y >= 0 && p.X <= tarjeta.ActualWidth && p.Y <= tarjeta.ActualHeight) return;
             e.Handled = true;
             cancelar();
         };
     }
 
-    private static void Cubrir(System.Windows.Window cuadro)
+    private static void Cubrir(Window cuadro)
     {
         var owner = cuadro.Owner;
         if (owner is null || !owner.IsLoaded || !owner.IsVisible) return;
@@ -34,8 +34,8 @@ internal static class CapaSobreVentana
         var matriz = origen?.CompositionTarget;
         if (matriz is null) return;
         Matrix aBician = matriz.TransformFromDevice;
-        System.Windows.Point inicio = aBician.Transform(owner.PointToScreen(new System.Windows.Point(0, 0)));
-        System.Windows.Point fin = aBician.Transform(owner.PointToScreen(new System.Windows.Point(owner.ActualWidth, owner.ActualHeight)));
+        Point inicio = aBician.Transform(owner.PointToScreen(new Point(0, 0)));
+        Point fin = aBician.Transform(owner.PointToScreen(new Point(owner.ActualWidth, owner.ActualHeight)));
         if (fin.X - inicio.X < 200 || fin.Y - inicio.Y < 200) return;
         cuadro.SizeToContent = SizeToContent.Manual;
         cuadro.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -46,7 +46,7 @@ internal static class CapaSobreVentana
         cuadro.ApplyTemplate();
         if (cuadro.Template?.FindName("Velo", cuadro) is Border velo)
         {
-            velo.Background = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Application.Current.FindResource("Color.Fondo.Profundo")) { Opacity = 0.72 };
+            velo.Background = new SolidColorBrush((Color)Application.Current.FindResource("Color.Fondo.Profundo")) { Opacity = 0.72 };
             velo.Opacity = 1;
             if (SystemParameters.ClientAreaAnimation)
                 velo.BeginAnimation(UIElement.OpacityProperty,
@@ -62,7 +62,7 @@ internal static class CapaSobreVentana
         tarjeta.BeginAnimation(UIElement.OpacityProperty,
             new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(190)) { EasingFunction = ease });
         var escala = new ScaleTransform(0.97, 0.97);
-        tarjeta.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+        tarjeta.RenderTransformOrigin = new Point(0.5, 0.5);
         tarjeta.RenderTransform = escala;
         var entrada = new System.Windows.Media.Animation.DoubleAnimation(0.97, 1, TimeSpan.FromMilliseconds(190))
         { EasingFunction = ease };

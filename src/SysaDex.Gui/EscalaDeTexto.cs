@@ -33,7 +33,7 @@ internal static class EscalaDeTexto
     }
 
     /// <summary>Lectura del registro, sustituible en las pruebas: el registro no se puede simular.</summary>
-    internal static System.Func<double> Leer { get; set; } = () =>
+    internal static Func<double> Leer { get; set; } = () =>
     {
         try { return Normalizar(Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Accessibility", "TextScaleFactor", null)); }
         catch (Exception e) when (e is System.Security.SecurityException or System.IO.IOException or UnauthorizedAccessException) { return 1.0; }

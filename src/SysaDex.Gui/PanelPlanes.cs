@@ -542,7 +542,7 @@ internal sealed class PanelPlanes : Border
         FrameworkElement marca;
         if (c.Incluida)
         {
-            var check = new System.Windows.Shapes.Path
+            var check = new Path
             { Data = (Geometry)Application.Current.FindResource("Icono.Check") };
             check.SetResourceReference(StyleProperty, "Icono");
             check.SetResourceReference(Shape.StrokeProperty, "Brocha.Exito");

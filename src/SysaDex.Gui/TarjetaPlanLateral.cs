@@ -55,7 +55,7 @@ internal sealed class TarjetaPlanLateral : Button
         };
         _flecha = new TextBlock { Text = "›", FontSize = 15, Opacity = 0,
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, -3, 0, 0) };
-        _titulo = new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        _titulo = new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         _estado = new TextBlock { FontSize = 11, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         _pildora = new Border { CornerRadius = new CornerRadius(9), Padding = new Thickness(8, 2, 8, 2), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Child = _estado };
         _cupo = new TextBlock { FontSize = 11.5, Margin = new Thickness(0, 7, 0, 0), TextWrapping = TextWrapping.Wrap };

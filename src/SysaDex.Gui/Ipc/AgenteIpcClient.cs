@@ -32,7 +32,7 @@ public sealed class AgenteIpcClient
     internal static string RecortarTexto(string? s, int max = LargoMaximoTextoActualizacion)
     {
         if (string.IsNullOrEmpty(s)) return "";
-        var sb = new System.Text.StringBuilder(Math.Min(s.Length, max + 1));
+        var sb = new StringBuilder(Math.Min(s.Length, max + 1));
         int n = 0;
         foreach (var c in s)
         {
@@ -698,7 +698,7 @@ public sealed class AgenteIpcClient
             .Select(i => new GrupoSuspendido(
                 Id: i.Id,
                 Responsable: Recortar(i.Responsable, LargoMaximoRuta),
-                Hash: SysaDex.Gui.Nucleo.TextosRansomware.HuellaValida(i.Hash) ? i.Hash : "",
+                Hash: TextosRansomware.HuellaValida(i.Hash) ? i.Hash : "",
                 Orden: Recortar(i.Orden, 64),
                 Gravedad: i.Gravedad is "Critico" or "Alto" ? i.Gravedad : "Alto",
                 Segundos: Math.Clamp(i.Segundos, 0, 86400)))
@@ -715,7 +715,7 @@ public sealed class AgenteIpcClient
     {
         try
         {
-            var respuesta = await EnviarComandoAsync($"TERMINAR_RANSOMWARE:{id.ToString(System.Globalization.CultureInfo.InvariantCulture)}", ct).ConfigureAwait(false);
+            var respuesta = await EnviarComandoAsync($"TERMINAR_RANSOMWARE:{id.ToString(CultureInfo.InvariantCulture)}", ct).ConfigureAwait(false);
             var e = JsonSerializer.Deserialize<RespuestaError>(respuesta);
             if (e?.Error is not null)
                 return new(false, e.Error == "RANSOMWARE_NO_ENCONTRADO"
