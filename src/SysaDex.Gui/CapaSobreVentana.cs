@@ -31,11 +31,11 @@ internal static class CapaSobreVentana
         var owner = cuadro.Owner;
         if (owner is null || !owner.IsLoaded || !owner.IsVisible) return;
         var origen = PresentationSource.FromVisual(owner);
-        var matriz = origen?.CompositionTarget;
-        if (matriz is null) return;
-        Matrix aBician = matriz.TransformFromDevice;
-        Point inicio = aBician.Transform(owner.PointToScreen(new Point(0, 0)));
-        Point fin = aBician.Transform(owner.PointToScreen(new Point(owner.ActualWidth, owner.ActualHeight)));
+        var destino = origen?.CompositionTarget;
+        if (destino is null) return;
+        Matrix desdeDispositivo = destino.TransformFromDevice;
+        Point inicio = desdeDispositivo.Transform(owner.PointToScreen(new Point(0, 0)));
+        Point fin = desdeDispositivo.Transform(owner.PointToScreen(new Point(owner.ActualWidth, owner.ActualHeight)));
         if (fin.X - inicio.X < 200 || fin.Y - inicio.Y < 200) return;
         cuadro.SizeToContent = SizeToContent.Manual;
         cuadro.WindowStartupLocation = WindowStartupLocation.Manual;

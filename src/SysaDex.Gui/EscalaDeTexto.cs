@@ -16,8 +16,8 @@ internal static class EscalaDeTexto
     /// <summary>Lo que guarda la clave: un entero en porcentaje. Se acota entre 1.0 y Maximo.</summary>
     internal static double Normalizar(object? valor)
     {
-        if (valor is not int texto) return 1.0;
-        return Math.Clamp(texto / 100.0, 1.0, Maximo);
+        if (valor is not int porcentaje) return 1.0;
+        return Math.Clamp(porcentaje / 100.0, 1.0, Maximo);
     }
 
     /// <summary>Escala el contenido de la ventana con LayoutTransform y la ajusta al área de trabajo con la escala aplicada.</summary>

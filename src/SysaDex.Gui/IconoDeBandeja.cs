@@ -185,8 +185,8 @@ internal sealed class IconoDeBandeja : IDisposable
 
     IntPtr Icono(Nucleo.IconoBandeja icono)
     {
-        if (_iconos.TryGetValue(icono, out var en_cache))
-            return en_cache;
+        if (_iconos.TryGetValue(icono, out var enCache))
+            return enCache;
         // 32 px para la pantalla de alta densidad; el resto, 16.
         var ancho = (GetSystemMetrics(49) /* SM_CXSMICON */) >= 24 ? 32 : 16;
         var nombre = NombreDeArchivo(icono);

@@ -98,7 +98,7 @@ internal static class PanelLegal
         Button botonCerrarSesion = new() { Content = "Cerrar sesión", Padding = new Thickness(14, 7, 14, 7) };
         botonCerrarSesion.Click += (_, _) => cerrarSesion();
         // el botón queda habilitado sólo con las dos casillas marcadas
-        void AlCambiar(object? sender, RoutedEventArgs e_)
+        void AlCambiar(object? sender, RoutedEventArgs e)
         {
             botonAceptar.IsEnabled = casillaTerminos.IsChecked == true && casillaPrivacidad.IsChecked == true;
         }

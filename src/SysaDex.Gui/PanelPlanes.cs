@@ -30,7 +30,7 @@ internal sealed class PanelPlanes : Border
 {
     private readonly IBusDeEventos _bus;
     private readonly List<IDisposable> _suscripciones = new();
-    private readonly StackPanel _contenido = new() ;
+    private readonly StackPanel _contenido = new();
     private readonly UniformGrid _tarjetas = new() { Margin = new Thickness(-7, 20, -7, 0) };
     private readonly TextBlock _estado = new()
     {
@@ -347,8 +347,7 @@ internal sealed class PanelPlanes : Border
     {
         var nombre = TextosPlanes.Nombre(plan);
         var contenido = new StackPanel();
-        var equiposPlan = TextosPlanes.RangoEquipos(plan);
-        int minEquipos = equiposPlan.Item1, maxEquipos = equiposPlan.Item2;
+        var (minEquipos, maxEquipos) = TextosPlanes.RangoEquipos(plan);
 
         var titulo = new TextBlock { Text = nombre, FontSize = 18, FontWeight = FontWeights.SemiBold };
         titulo.SetResourceReference(TextBlock.ForegroundProperty, "Brocha.Titular");
@@ -572,7 +571,7 @@ internal sealed class PanelPlanes : Border
     private static string Limpiar(string? s, int maximo = 400)
     {
         if (string.IsNullOrEmpty(s)) return "";
-        var s2 = new string(s.Where(c => !char.IsControl(c) || c == '\n').ToArray());
-        return s2.Length > maximo ? s2[..maximo] : s2;
+        var limpio = new string(s.Where(c => !char.IsControl(c) || c == '\n').ToArray());
+        return limpio.Length > maximo ? limpio[..maximo] : limpio;
     }
 }

@@ -116,7 +116,6 @@ internal sealed class TarjetaPlanLateral : Button
     {
         var tarjeta = e is null ? null : TextosSuscripcion.Tarjeta(e);
         if (e is null || tarjeta is null) { Visibility = Visibility.Collapsed; return; }
-        // item3 es el Tono
         var (titulo, estado, tono) = tarjeta.Value;
         _titulo.Text = TextosSuscripcion.PlanBreve(e) ?? titulo;
         _estado.Text = estado;
@@ -131,12 +130,12 @@ internal sealed class TarjetaPlanLateral : Button
         _relleno.Width = new GridLength(fraccion, GridUnitType.Star);
         _resto.Width = new GridLength(1 - fraccion, GridUnitType.Star);
         AbrePlanes = TextosSuscripcion.TarjetaAbrePlanes(e);
-        var (linea, toneLinea) = TextosSuscripcion.LineaTarjeta(e);
+        var (linea, tonoLinea) = TextosSuscripcion.LineaTarjeta(e);
         if (AbrePlanes)
             linea = linea.Length > 0 && e.Situacion != "prueba_activa" ? linea + " · Mejorar plan ›" : "Mejorar plan ›";
         _linea.Text = linea;
         _linea.Visibility = linea.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        _linea.SetResourceReference(TextBlock.ForegroundProperty, toneLinea switch
+        _linea.SetResourceReference(TextBlock.ForegroundProperty, tonoLinea switch
         {
             TextosSuscripcion.Tono.Aviso => "Brocha.Advertencia",
             TextosSuscripcion.Tono.Mal => "Brocha.Amenaza",

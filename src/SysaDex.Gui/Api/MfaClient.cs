@@ -258,7 +258,7 @@ public sealed class PanelClient : IDisposable
             var equipos = await _http
                 .GetFromJsonAsync<List<RespuestaEquipo>>("/dashboard/network", ct).ConfigureAwait(false);
 
-            var enCuarentena = equipos?.Count ?? 0;
+            var totalEquipos = equipos?.Count ?? 0;
             var pendientes = cuarentena?.Resultados ?? new List<RespuestaIncidente>();
             var total = cuarentena?.Total ?? pendientes.Count;
 
@@ -268,7 +268,7 @@ public sealed class PanelClient : IDisposable
                     ? EstadoEscudo.Advertencia
                     : EstadoEscudo.Ok;
 
-            return new EstadoCuentaActualizado(estado, enCuarentena, total, null);
+            return new EstadoCuentaActualizado(estado, totalEquipos, total, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {

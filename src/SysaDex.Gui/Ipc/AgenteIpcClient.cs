@@ -823,12 +823,12 @@ public sealed class AgenteIpcClient
             "cancelado" => FaseEscaneoManual.Cancelado,
             _ => (FaseEscaneoManual?)null,
         };
-        if (fase is not { } ff) return null;
+        if (fase is not { } faseConocida) return null;
 
         var detecciones = Math.Max(0, a.Detecciones);
         var avisos = Math.Clamp(a.Avisos, 0, detecciones);
         return new AvanceEscaneo(
-            ff,
+            faseConocida,
             Math.Max(0, a.Revisados),
             Math.Max(0, a.Total),
             detecciones,
