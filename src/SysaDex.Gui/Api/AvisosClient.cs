@@ -35,11 +35,11 @@ public sealed class AvisosClient : IDisposable
         {
             var respuesta = await _http.GetFromJsonAsync<Respuesta>("/avisos", ct).ConfigureAwait(false);
             var generales = (respuesta?.Generales ?? new List<General>())
-                .Take(10)
+                .Take(AvisosCampana.MaxGeneralesServidor)
                 .Select(g => new AvisoGeneral(g.Id ?? "", g.Tipo ?? "", g.Titulo ?? "", g.Texto ?? "", g.Accion))
                 .ToList();
             var deCuenta = (respuesta?.Cuenta ?? new List<Cuenta>())
-                .Take(10)
+                .Take(AvisosCampana.MaxCuentaServidor)
                 .Select(c => new AvisoDeCuenta(c.Id ?? "", c.Tipo ?? "", c.Fecha))
                 .ToList();
             return new AvisosServidorActualizados(generales, deCuenta, null);
