@@ -3,7 +3,7 @@ using System.IO;
 namespace SysaDex.Gui;
 
 /// <summary>
-/// Bitácora de diagnóstico de la GUI en el área de la app (%LOCALAPPDATA%\SentinelX\gui.log),
+/// Bitácora de diagnóstico de la GUI en el área de la app (%LOCALAPPDATA%\SysaDex\gui.log),
 /// para poder averiguar por qué la ventana no abre. Best-effort: nunca puede romper la app.
 /// </summary>
 internal static class Registro
