@@ -79,12 +79,12 @@ internal sealed class TarjetaPlanLateral : Button
         var fila = new Grid { Margin = new Thickness(0, 0, 0, 4) };
         fila.Children.Add(_etiqueta);
         fila.Children.Add(_flecha);
-        var fila2 = new Grid();
-        fila2.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-        fila2.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        var filaTitulo = new Grid();
+        filaTitulo.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+        filaTitulo.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         _titulo.Margin = new Thickness(0, 0, 8, 0);
         Grid.SetColumn(_titulo, 0); Grid.SetColumn(_pildora, 1);
-        fila2.Children.Add(_titulo); fila2.Children.Add(_pildora);
+        filaTitulo.Children.Add(_titulo); filaTitulo.Children.Add(_pildora);
         var relleno = new Border { CornerRadius = new CornerRadius(2) };
         relleno.SetResourceReference(Border.BackgroundProperty, "Brocha.Acento");
         var resto = new Border { CornerRadius = new CornerRadius(2) };
@@ -94,7 +94,7 @@ internal sealed class TarjetaPlanLateral : Button
         _barra.Children.Add(relleno); _barra.Children.Add(resto);
         var pila = new StackPanel();
         pila.Children.Add(fila);
-        pila.Children.Add(fila2);
+        pila.Children.Add(filaTitulo);
         pila.Children.Add(_barra);
         pila.Children.Add(_cupo);
         pila.Children.Add(_linea);
