@@ -27,6 +27,9 @@ public sealed record SolicitarEmpezarPrueba;
 /// <summary>Solicita comprar un plan de pago al API central.</summary>
 public sealed record SolicitarPagarPlan(string PlanId, string Periodo);
 
+/// <summary>Solicitud de cambio de plan de licencia.</summary>
+public sealed record SolicitarCambiarPlan(string PlanId, string Periodo, int Equipos = 0);
+
 /// <summary>Solicita activar o desactivar el cobro automático.</summary>
 public sealed record SolicitarCobroAutomatico(bool Activar);
 

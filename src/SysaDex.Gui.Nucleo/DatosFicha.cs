@@ -3,11 +3,6 @@ using System.Collections.Generic;
 
 namespace SysaDex.Gui.Nucleo;
 
-// Datos de negocio de la consola: solicitud de cambio de plan y ficha de detalle de eventos.
-
-/// <summary>Solicitud de cambio de plan de licencia.</summary>
-public sealed record SolicitarCambiarPlan(string PlanId, string Periodo, int Equipos = 0);
-
 /// <summary>Ficha completa de un evento (fichero) para la ventana de detalle: dossier + contexto.</summary>
 public sealed record DatosFicha(
     string? Sha256 = null, string? EquipoHwid = null, string? Accion = null,

@@ -16,8 +16,3 @@ public sealed record AlertasRedActualizadas(
     int Total,
     IReadOnlyList<AlertaDeRed> Items,
     string? Error);
-
-public sealed record SolicitarRenombrarEquipo(string Hwid, string NombreActual, string NombreNuevo);
-public sealed record SolicitarRevocarEquipo(string Hwid, string NombrePc);
-public sealed record SolicitarRestaurarEquipo(string Hwid, string NombrePc);
-public sealed record SolicitarDesvincularEquipo(string Hwid, string NombrePc);

@@ -1,8 +1,12 @@
 using System.Collections.Generic;
-using System.Windows;
-using SysaDex.Gui;
 
 namespace SysaDex.Gui.Nucleo;
+
+public sealed record DeteccionRetenida(long Id, string Ruta, string HashSha256, System.DateTime VenceEn, string? TipoAmenaza = null, string? Familia = null);
+
+public sealed record SolicitarListaRetenciones();
+
+public sealed record RetencionesActualizadas(IReadOnlyList<DeteccionRetenida> Items, string? Error);
 
 /// <summary>
 /// Corrige falsos positivos desde el historial local y envía la solicitud por cola de acciones.
