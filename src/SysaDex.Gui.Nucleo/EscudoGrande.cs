@@ -39,7 +39,7 @@ public sealed class EscudoGrande : Grid
     private readonly Ellipse _halo;
 
     // El anillo de progreso que se superpone (DESIGN_UX §2 paso 1, lo único que «hace algo» en la fase).
-    // En modo sin progreso gira (cartucho CORR-09), por eso vive el RenderTransform en el arco.
+    // En modo sin progreso gira, por eso vive el RenderTransform en el arco.
     private const double CentroAnillo = 118;   // la mitad de la caja del anillo, 236.
     private const double RadioAnillo = 110;    // algo por fuera del chaflán, se nota al encoger.
     private readonly Canvas _anillo;
@@ -55,7 +55,7 @@ public sealed class EscudoGrande : Grid
 
     /// <summary>
     /// Enseña el anillo. Con fracción, arco que crece; sin ella (null), arcada
-    /// giratoria continua hasta OcultarProgreso (DESIGN_UX "Principios", §2 paso 1, cartucho CORR-09).
+    /// giratoria continua hasta OcultarProgreso (DESIGN_UX "Principios", §2 paso 1).
     /// </summary>
     public void MostrarProgreso(double? fraccion)
     {

@@ -1,6 +1,5 @@
 namespace SysaDex.Gui.Nucleo;
 
-// Capa Aplicación (src/Gui/Aplicacion)
 // Preferencias de la aplicación: qué hacer al cerrar la ventana, si se inicia con
 // Windows y el error producido al aplicarlas, si lo hubo.
 public sealed record PreferenciasAplicacionActualizadas(AlCerrarVentana AlCerrar, bool InicioConWindows, string? Error);

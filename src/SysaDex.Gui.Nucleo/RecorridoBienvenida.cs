@@ -3,7 +3,7 @@ using System.Windows;
 namespace SysaDex.Gui.Nucleo;
 
 /// <summary>
-/// Recorrido guiado de la primera vez, en puro modelo (camino 1 fase 7): los pasos que
+/// Recorrido guiado de la primera vez, en puro modelo: los pasos que
 /// recorre la superposición —con su módulo de destino y lo que resalta— y las decisiones
 /// de arranque y colocación, sin interfaz para poder probarlo.
 /// <para>Lo salta quien ya tiene cuenta o un análisis hecho (lo decide

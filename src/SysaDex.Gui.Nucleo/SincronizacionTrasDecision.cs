@@ -1,7 +1,7 @@
 namespace SysaDex.Gui.Nucleo;
 
 /// <summary>
-/// La secuencia de refresco del ciclo confirmar-y-sincronizar (causa de la raíz 6: la
+/// La secuencia de refresco del ciclo confirmar-y-sincronizar (la
 /// fila recién decidida se quedaba <b>desaparecida</b>, no "Procesando", porque se
 /// rehidrataba antes de que el agente vaciara la cola).
 ///
@@ -17,8 +17,7 @@ public static class SincronizacionTrasDecision
     /// <summary>
     /// La espera antes de reintentar la sincronización, para dar al agente un ciclo de
     /// fondo en el que vaciar su cola.
-    /// <para>Su validez depende de que el agente vacíe su cola en el ciclo de fondo
-    /// (tarea 7.1 de <c>met-backend</c>).</para>
+    /// <para>Su validez depende de que el agente vacíe su cola en el ciclo de fondo.</para>
     /// </summary>
     public static readonly TimeSpan EsperaMinimaDelAgente = TimeSpan.FromSeconds(11);
 
