@@ -21,30 +21,30 @@ public sealed class AlmacenInicioEnRegistro : IAlmacenInicioWindows
     /// </summary>
     public const string AprobadoPorDefecto = "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run";
 
-    public AlmacenInicioEnRegistro(string subclaveRun = RunPorDefecto, string subclaveAprobado = AprobadoPorDefecto, string nombre = "SysaDex") => (this._subclaveRun, this._subclaveAprobado, this._nombre) = (subclaveRun, subclaveAprobado, nombre);
+    public AlmacenInicioEnRegistro(string subclaveRun = RunPorDefecto, string subclaveAprobado = AprobadoPorDefecto, string nombre = "SysaDex") => (_subclaveRun, _subclaveAprobado, _nombre) = (subclaveRun, subclaveAprobado, nombre);
 
     public string? LeerComando()
     {
-        using var orden = Registry.CurrentUser.OpenSubKey(this._subclaveRun);
+        using var orden = Registry.CurrentUser.OpenSubKey(_subclaveRun);
 
-        return orden?.GetValue(this._nombre) as string;
+        return orden?.GetValue(_nombre) as string;
     }
     public void EscribirComando(string comando)
     {
-        using var orden = Registry.CurrentUser.CreateSubKey(this._subclaveRun);
+        using var orden = Registry.CurrentUser.CreateSubKey(_subclaveRun);
 
-        orden.SetValue(this._nombre, comando, RegistryValueKind.String);
+        orden.SetValue(_nombre, comando, RegistryValueKind.String);
     }
 
     public void BorrarComando()
     {
-        using var orden = Registry.CurrentUser.OpenSubKey(this._subclaveRun, true);
+        using var orden = Registry.CurrentUser.OpenSubKey(_subclaveRun, true);
         if (orden is null)
         {
             return;
         }
 
-        orden.DeleteValue(this._nombre, false);
+        orden.DeleteValue(_nombre, false);
     }
 
     /// <remarks>
@@ -52,19 +52,19 @@ public sealed class AlmacenInicioEnRegistro : IAlmacenInicioWindows
     /// </remarks>
     public bool WindowsLoDeshabilito()
     {
-        using var pastilla = Registry.CurrentUser.OpenSubKey(this._subclaveAprobado);
+        using var pastilla = Registry.CurrentUser.OpenSubKey(_subclaveAprobado);
 
-        return pastilla?.GetValue(this._nombre) is byte[] datos && datos.Length > 0 && (datos[0] & 1) == 1;
+        return pastilla?.GetValue(_nombre) is byte[] datos && datos.Length > 0 && (datos[0] & 1) == 1;
     }
 
     public void QuitarDeshabilitado()
     {
-        using var pastilla = Registry.CurrentUser.OpenSubKey(this._subclaveAprobado, true);
+        using var pastilla = Registry.CurrentUser.OpenSubKey(_subclaveAprobado, true);
         if (pastilla is null)
         {
             return;
         }
 
-        pastilla.DeleteValue(this._nombre, false);
+        pastilla.DeleteValue(_nombre, false);
     }
 }

@@ -86,7 +86,7 @@ public static class ArranqueEscondido
     /// <remarks>
     /// La espera llega de fuera para que se pueda probar sin reloj de verdad.
     /// </remarks>
-    public static async Task<T> Reintentar<T>(System.Func<Task<T>> intento, System.Func<T, bool> esTransitorio, IReadOnlyList<System.TimeSpan> esperas, System.Func<System.TimeSpan, Task> esperar)
+    public static async Task<T> Reintentar<T>(Func<Task<T>> intento, Func<T, bool> esTransitorio, IReadOnlyList<TimeSpan> esperas, Func<TimeSpan, Task> esperar)
     {
         var resultado = await intento().ConfigureAwait(true);
 
@@ -111,12 +111,12 @@ public static class ArranqueEscondido
     /// <remarks>
     /// En total, algo más de dos minutos de reintentos.
     /// </remarks>
-    public static readonly IReadOnlyList<System.TimeSpan> EsperasSinRed =
+    public static readonly IReadOnlyList<TimeSpan> EsperasSinRed =
     [
-        System.TimeSpan.FromSeconds(5),
-        System.TimeSpan.FromSeconds(10),
-        System.TimeSpan.FromSeconds(20),
-        System.TimeSpan.FromSeconds(30),
-        System.TimeSpan.FromSeconds(60),
+        TimeSpan.FromSeconds(5),
+        TimeSpan.FromSeconds(10),
+        TimeSpan.FromSeconds(20),
+        TimeSpan.FromSeconds(30),
+        TimeSpan.FromSeconds(60),
     ];
 }

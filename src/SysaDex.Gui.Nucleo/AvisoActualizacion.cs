@@ -23,10 +23,10 @@ public static class AvisoActualizacion
     /// La versión en tres partes (Mayor.Menor.Build): la cuarta no cuenta para decir si hubo
     /// actualización.
     /// </summary>
-    public static string VersionCorta(System.Version v)
+    public static string VersionCorta(Version v)
         => v == null
             ? ""
-            : $"{v.Major}.{v.Minor}.{System.Math.Max(v.Build, 0)}";
+            : $"{v.Major}.{v.Minor}.{Math.Max(v.Build, 0)}";
 
     /// <summary>
     /// El aviso se muestra SOLO si la nota declara la versión cuya instalación acaba de
@@ -34,7 +34,7 @@ public static class AvisoActualizacion
     /// </summary>
     public static bool Mostrar(string versionDeLaNota, string versionActual) =>
         !string.IsNullOrWhiteSpace(versionDeLaNota) && versionActual.Length > 0
-        && string.Equals(versionDeLaNota.Trim(), versionActual, System.StringComparison.Ordinal);
+        && string.Equals(versionDeLaNota.Trim(), versionActual, StringComparison.Ordinal);
 
     /// <summary>
     /// ¿HUBO actualización de verdad? Solo si la versión actual es MAYOR que la última vista;

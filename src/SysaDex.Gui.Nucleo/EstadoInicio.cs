@@ -264,7 +264,7 @@ public static class EstadoInicio
     /// indicada. Si llega en UTC se convierte a <paramref name="zona"/> (por defecto, la zona
     /// horaria del equipo).
     /// </summary>
-    public static string FechaYHoraLocal(DateTime fecha, System.IFormatProvider cultura, TimeZoneInfo? zona = null)
+    public static string FechaYHoraLocal(DateTime fecha, IFormatProvider cultura, TimeZoneInfo? zona = null)
     {
         var local = fecha.Kind == DateTimeKind.Utc ? TimeZoneInfo.ConvertTimeFromUtc(fecha, zona ?? TimeZoneInfo.Local) : fecha;
         return local.ToString("g", cultura);

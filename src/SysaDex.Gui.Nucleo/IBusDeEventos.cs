@@ -7,7 +7,7 @@ namespace SysaDex.Gui.Nucleo;
 public interface IBusDeEventos
 {
     /// <summary>Cada error atrapado al invocar un suscriptor (aislamiento por invocación: el resto sigue recibiendo).</summary>
-    public event System.Action<System.Type, System.Exception>? ErrorEnSuscriptor;
+    public event Action<Type, Exception>? ErrorEnSuscriptor;
 
     /// <summary>Registra un manejador para el tipo de evento <c>T</c>. Disponer de la suscripción le da de baja.</summary>
     IDisposable Suscribir<T>(Action<T> manejador);

@@ -16,8 +16,8 @@ public sealed class InicioConWindows
     public const string Argumento = "--minimizado";
     public InicioConWindows(IAlmacenInicioWindows almacen, string rutaDelPrograma)
     {
-        this._almacen = almacen;
-        this._rutaDelPrograma = rutaDelPrograma;
+        _almacen = almacen;
+        _rutaDelPrograma = rutaDelPrograma;
     }
 
     /// <summary>
@@ -42,15 +42,15 @@ public sealed class InicioConWindows
     {
         get
         {
-            string comando = this._almacen.LeerComando();
+            string comando = _almacen.LeerComando();
 
-            return comando is not null && string.Equals(comando, Comando(this._rutaDelPrograma), StringComparison.OrdinalIgnoreCase) && !_almacen.WindowsLoDeshabilito();
+            return comando is not null && string.Equals(comando, Comando(_rutaDelPrograma), StringComparison.OrdinalIgnoreCase) && !_almacen.WindowsLoDeshabilito();
         }
     }
 
     public void Activar()
     {
-        _almacen.EscribirComando(Comando(this._rutaDelPrograma));
+        _almacen.EscribirComando(Comando(_rutaDelPrograma));
         _almacen.QuitarDeshabilitado();
     }
 

@@ -2,6 +2,6 @@ using System.Windows;
 
 namespace SysaDex.Gui.Nucleo;
 
-public sealed record SolicitarMostrarCuadro(FrameworkElement Cuadro, System.Action? AlCerrar);
+public sealed record SolicitarMostrarCuadro(FrameworkElement Cuadro, Action? AlCerrar);
 
 public sealed record SolicitarCerrarCuadro();

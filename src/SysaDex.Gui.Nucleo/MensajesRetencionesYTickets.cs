@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace SysaDex.Gui.Nucleo;
 
-public sealed record DeteccionRetenida(long Id, string Ruta, string HashSha256, System.DateTime VenceEn, string? TipoAmenaza = null, string? Familia = null);
+public sealed record DeteccionRetenida(long Id, string Ruta, string HashSha256, DateTime VenceEn, string? TipoAmenaza = null, string? Familia = null);
 
 public sealed record SolicitarListaRetenciones();
 

@@ -41,5 +41,5 @@ public sealed record IncidenteCuarentena(
 
 public sealed record SolicitarListaCuarentena;
 public sealed record CuarentenaActualizada(
-    System.Collections.Generic.IReadOnlyList<IncidenteCuarentena> Items,
+    IReadOnlyList<IncidenteCuarentena> Items,
     string? Error);

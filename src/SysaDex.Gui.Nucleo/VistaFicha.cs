@@ -199,7 +199,7 @@ public static class VistaFicha
         AutomationProperties.SetName(boton, "Copiar " + f.Etiqueta);
         boton.Click += (_, _) =>
         {
-            try { System.Windows.Clipboard.SetText(f.Valor); boton.Content = "Copiado"; }
+            try { Clipboard.SetText(f.Valor); boton.Content = "Copiado"; }
             // Se dice por qué no ha ido: otro proceso ocupa el portapapeles.
             catch (System.Runtime.InteropServices.COMException) { boton.Content = "No se pudo copiar"; }
         };
@@ -211,7 +211,7 @@ public static class VistaFicha
     {
         var figura = new System.Windows.Shapes.Path
         {
-            Data = (System.Windows.Media.Geometry)System.Windows.Application.Current.FindResource(clave)
+            Data = (System.Windows.Media.Geometry)Application.Current.FindResource(clave)
         };
         figura.SetResourceReference(FrameworkElement.StyleProperty, "Icono");
         figura.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, colorClave);
@@ -246,7 +246,7 @@ public static class VistaFicha
             VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left
         };
         raiz.Background = new System.Windows.Media.SolidColorBrush(
-            (System.Windows.Media.Color)System.Windows.Application.Current.FindResource(color));
+            (System.Windows.Media.Color)Application.Current.FindResource(color));
         return raiz;
     }
 
