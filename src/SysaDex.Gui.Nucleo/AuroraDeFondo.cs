@@ -58,9 +58,9 @@ public sealed class AuroraDeFondo : Grid
         Children.Add(_capa);
 
         var s = escala;
-        _principal = Luz(69, Violeta, 900 * s, 720 * s, HorizontalAlignment.Left, VerticalAlignment.Top, new Thickness((-260) * s, (-300) * s, 0, 0), 23, 140 * s, 90 * s);
-        _segunda = Luz(46, Rosa, 820 * s, 680 * s, HorizontalAlignment.Right, VerticalAlignment.Bottom, new Thickness(0, 0, (-240) * s, (-320) * s), 31, (-160) * s, (-80) * s);
-        _tercera = Luz(34, Azul, 640 * s, 560 * s, HorizontalAlignment.Center, VerticalAlignment.Center, new Thickness(0), 37, 120 * s, (-110) * s);
+        _principal = Luz(69, Violeta, 900 * s, 720 * s, HorizontalAlignment.Left, VerticalAlignment.Top, new Thickness(-260 * s, -300 * s, 0, 0), 23, 140 * s, 90 * s);
+        _segunda = Luz(46, Rosa, 820 * s, 680 * s, HorizontalAlignment.Right, VerticalAlignment.Bottom, new Thickness(0, 0, -240 * s, -320 * s), 31, -160 * s, -80 * s);
+        _tercera = Luz(34, Azul, 640 * s, 560 * s, HorizontalAlignment.Center, VerticalAlignment.Center, new Thickness(0), 37, 120 * s, -110 * s);
 
         // Alto contraste del sistema: sin aurora, cero movimiento.
         if (SystemParameters.HighContrast)
@@ -186,7 +186,7 @@ public sealed class AuroraDeFondo : Grid
         // se distinguian.
         Colorear(_segunda, nivel == NivelEscudo.Amenaza
             ? Argb(_segunda.Color.A, 255, 92, 138)
-            : Argb(_segunda.Color.A, 255, 125, 218));
+            : Argb(_segunda.Color.A, Rosa.R, Rosa.G, Rosa.B));
     }
 
     // Los tonos cambian en 1.2 s con cubic-ease; con la animación del sistema desactivada se

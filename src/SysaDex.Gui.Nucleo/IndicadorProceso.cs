@@ -23,7 +23,7 @@ public sealed class IndicadorProceso : StackPanel
     };
 
     // Negativo: el tramo empieza fuera de la pista, a la izquierda, y entra en ella.
-    private readonly TranslateTransform _avance = new(-54, 0);
+    private readonly TranslateTransform _avance = new(-AnchoTramo, 0);
 
     public IndicadorProceso()
     {

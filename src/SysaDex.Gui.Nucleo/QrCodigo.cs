@@ -66,10 +66,9 @@ public static class QrCodigo
 		// Versión: la menor en la que entra el paquete a nivel M. El modo byte
 		// lleva 4 bits de modo; pasada la 9 el campo de cuenta crece a 16.
 		int version = 0;
-		for (int v = 1; v <= 40; v++)
+		for (int v = 1; v <= QrTablas.BloquesM.Length; v++)
 		{
-			int bitsCuenta = v < 10 ? 8 : 16;
-			if (4 + bitsCuenta + 8 * datos.Length <= 8 * PalabrasDeDatos(v)) { version = v; break; }
+			if (4 + BitsDeCuenta(v) + 8 * datos.Length <= 8 * PalabrasDeDatos(v)) { version = v; break; }
 		}
 		if (version == 0) return null;
 		byte[] cuerpo = Intercalar(version, ArmarDatos(datos, version));
@@ -96,7 +95,7 @@ public static class QrCodigo
 	private static int BitsDeCuenta(int version) => version < 10 ? 8 : 16;
 
 	private static int PalabrasDeDatos(int version) =>
-		QrTablas.BloquesM[version - 1].Sum(g => g.Item1 * g.Item3);
+		QrTablas.BloquesM[version - 1].Sum(g => g.Cuantos * g.DatosPorBloque);
 
 	/// <summary>Bytes de datos: modo (4), cuenta, datos, terminador y ceros hasta entero.</summary>
 	private static byte[] ArmarDatos(byte[] datos, int version)
