@@ -128,9 +128,9 @@ public sealed class EscudoGrande : Grid
         Height = 196;
         Margin = new Thickness(0, 12, 0, 18);
 
-        var markaBrush = new SolidColorBrush(Col("Color.Escudo.Marca"));
-        _marca.Stroke = _alertaBarra.Stroke = markaBrush;
-        _alertaPunto.Fill = markaBrush;
+        var brochaMarca = new SolidColorBrush(Col("Color.Escudo.Marca"));
+        _marca.Stroke = _alertaBarra.Stroke = brochaMarca;
+        _alertaPunto.Fill = brochaMarca;
         var shine = new Path
         {
             Data = Geometry.Parse(BrilloEscudo),

@@ -249,9 +249,7 @@ public static class EstadoInicio
         int ultimoSeparador = Math.Max(sinSeparadorFinal.LastIndexOf('\\'), sinSeparadorFinal.LastIndexOf('/'));
         string nombre = ultimoSeparador >= 0 ? sinSeparadorFinal[(ultimoSeparador + 1)..] : sinSeparadorFinal;
 
-        string limpio = new System.Text.StringBuilder(nombre.Length)
-        {
-        }.Append(new string(nombre.Where(c => !char.IsControl(c)).ToArray())).ToString().Trim();
+        string limpio = new string(nombre.Where(c => !char.IsControl(c)).ToArray()).Trim();
 
         if (limpio.Length == 0)
             return "un archivo";

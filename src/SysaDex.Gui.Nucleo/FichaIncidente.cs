@@ -73,8 +73,8 @@ public static class ConstructorFicha
             prefijo = "hxxp" + prefijo[4..].ToLowerInvariant();
         var barra = resto.IndexOfAny(['/', '?', '#']);
         var visible = barra < 0 ? resto : resto[..barra];
-        var el_resto = barra < 0 ? "" : resto[barra..];
-        return prefijo + visible.Replace(".", "[.]") + el_resto;
+        var ruta = barra < 0 ? "" : resto[barra..];
+        return prefijo + visible.Replace(".", "[.]") + ruta;
     }
 
     /// <summary>Une las partes con comas y una "y" antes de la última.</summary>
@@ -93,7 +93,7 @@ public static class ConstructorFicha
         string? ruta, string gravedad, string? metodo, string? accion, string? referencia,
         DateTime fechaDeteccion, string nombreEquipo, DatosFicha? datos)
     {
-        datos ??= new DatosFicha(null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+        datos ??= new DatosFicha();
         var metodoLimpio = Limpio(metodo, 60) ?? "Método desconocido";
         var accionLimpia = Limpio(accion ?? datos.Accion, 60);
 
@@ -166,7 +166,7 @@ public static class ConstructorFicha
         if (datos.Ejecutado is { } cuandoEjecutado)
             historial.Add((cuandoEjecutado, 1, "Ejecutado"));
         historial.Add((fechaDeteccion, 2, $"Detectado ({metodoLimpio})"));
-        if (accionLimpia is not null && accionLimpia!.Contains("uarentena", StringComparison.OrdinalIgnoreCase))
+        if (accionLimpia is not null && accionLimpia.Contains("uarentena", StringComparison.OrdinalIgnoreCase))
             historial.Add((fechaDeteccion, 3, "Enviado a cuarentena"));
         else if (accionLimpia is not null && accionLimpia.Contains("Alerta", StringComparison.OrdinalIgnoreCase))
             historial.Add((fechaDeteccion, 3, "Solo se avisó; el archivo no se movió"));

@@ -51,11 +51,11 @@ public static class VistaFicha
 
         if (!string.IsNullOrEmpty(textoJunto))
         {
-            var velo = Texto(12, "Brocha.Acento");
-            velo.Text = textoJunto;
-            velo.Margin = new Thickness(12, 0, 0, 0);
-            velo.VerticalAlignment = VerticalAlignment.Center;
-            metadatos.Children.Add(velo);
+            var junto = Texto(12, "Brocha.Acento");
+            junto.Text = textoJunto;
+            junto.Margin = new Thickness(12, 0, 0, 0);
+            junto.VerticalAlignment = VerticalAlignment.Center;
+            metadatos.Children.Add(junto);
         }
         raiz.Children.Add(metadatos);
         if (acciones is not null)
@@ -87,8 +87,8 @@ public static class VistaFicha
 
         if (f.Historial.Count > 0)
         {
-            var historiaBox = new StackPanel { Margin = new Thickness(0, 12, 0, 8) };
-            historiaBox.Children.Add(Titulo("HISTORIAL"));
+            var historia = new StackPanel { Margin = new Thickness(0, 12, 0, 8) };
+            historia.Children.Add(Titulo("HISTORIAL"));
             var ahora = DateTime.Now;                          // "hoy" se fija una vez para toda la ficha
             foreach (var ev in f.Historial)
             {
@@ -108,9 +108,9 @@ public static class VistaFicha
                 var evento = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
                 evento.Children.Add(punto);
                 evento.Children.Add(textos);
-                historiaBox.Children.Add(evento);
+                historia.Children.Add(evento);
             }
-            raiz.Children.Add(historiaBox);
+            raiz.Children.Add(historia);
         }
 
         if (f.Nota is not null)
