@@ -121,7 +121,7 @@ public static class CargadorDeModulos
         if (!rutaEnsamblado.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
         {
             return new ModuloCargado(nombre, manifiesto, null,
-                $"el ensamblado apunta fuera de la carpeta del módulo");
+                "el ensamblado apunta fuera de la carpeta del módulo");
         }
         if (!File.Exists(rutaEnsamblado))
         {
@@ -171,6 +171,6 @@ public static class CargadorDeModulos
                 || modulosActivos.Contains(r.Manifiesto.RequiereModuloActivo)))];
 
     private static bool EsEnlace(string ruta) =>
-        ((File.GetAttributes(ruta)) & FileAttributes.ReparsePoint) != 0;
+        (File.GetAttributes(ruta) & FileAttributes.ReparsePoint) != 0;
 
 }
