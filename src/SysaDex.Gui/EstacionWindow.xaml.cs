@@ -19,13 +19,13 @@ namespace SysaDex.Gui;
 /// No decide nada en local —la protección y la restauración las llevan el agente
 /// y el servidor al que la Estación está vinculada— y aquí se pinta su estado y
 /// se le hacen peticiones al administrador.</summary>
-public partial class EstacionWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class EstacionWindow : Window
 {
     /// <summary>A qué ritmo se relee el estado mientras la ventana está abierta.</summary>
     internal static TimeSpan IntervaloDeRefresco { get; set; } = TimeSpan.FromSeconds(15);
 
     /// <summary>Desde dónde se pide el estado al agente. Inyectable para pruebas.</summary>
-    private readonly SysaDex.Gui.Ipc.AgenteIpcClient _agente;
+    private readonly AgenteIpcClient _agente;
     private IconoDeBandeja? _bandeja;
     private PreferenciasBandeja _preferenciasBandeja = null!; // se crea en el constructor, antes que cualquier evento
     private IconoBandeja _iconoActual = IconoBandeja.Protegido;
@@ -37,8 +37,8 @@ public partial class EstacionWindow : Window, System.Windows.Markup.IComponentCo
     private ActualizacionProgramaActualizada? _ultimaActualizacion;
     private EstadoCuentaActualizado? _ultimaCuarentena;
     private int? _porRevisar;
-    private readonly System.Collections.Generic.Dictionary<string, (ModuloCargado Modulo, FrameworkElement? Vista)> _modulos =
-        new(System.StringComparer.Ordinal);
+    private readonly Dictionary<string, (ModuloCargado Modulo, FrameworkElement? Vista)> _modulos =
+        new(StringComparer.Ordinal);
     private string? _pestanaPedida;
     private readonly ToleranciaAgente _toleranciaAgente = new();
     private RefrescoPeriodico? _sondeoEscaneo;
@@ -67,11 +67,11 @@ public partial class EstacionWindow : Window, System.Windows.Markup.IComponentCo
     private string _seccion = "";
 
     /// <summary>Constructor normal: extensiones y preferencias en sus carpetas por defecto.</summary>
-    public EstacionWindow(SysaDex.Gui.Ipc.AgenteIpcClient agente) : this(agente, null, null) { }
+    public EstacionWindow(AgenteIpcClient agente) : this(agente, null, null) { }
     /// <param name="carpetaModulos">Dónde buscar extensiones; <c>null</c> la carpeta por defecto.
     /// <paramref name="carpetaPreferencias"/>, la carpeta propia del usuario; <c>null</c>, la
     /// por defecto. Solo para pruebas, que las llevan a una carpeta suya.</param>
-    internal EstacionWindow(SysaDex.Gui.Ipc.AgenteIpcClient agente, string? carpetaModulos, string? carpetaPreferencias)
+    internal EstacionWindow(AgenteIpcClient agente, string? carpetaModulos, string? carpetaPreferencias)
     {
         _agente = agente;
         _carpetaModulos = carpetaModulos ?? Path.Combine(AppContext.BaseDirectory, "modulos");
@@ -1083,7 +1083,7 @@ public partial class EstacionWindow : Window, System.Windows.Markup.IComponentCo
     /// <summary>Estado de cuenta y vigilancia en la forma que pinta la pantalla.
     /// Una Estación no tiene plan propio: su estado lo ponen el servidor y su
     /// administrador.</summary>
-    private static EstadoAgenteActualizado Resumen(SysaDex.Gui.Ipc.EstadoAgenteIpc e) => new(
+    private static EstadoAgenteActualizado Resumen(EstadoAgenteIpc e) => new(
         true,
         e.MonitorActivo,
         e.SesionActiva,
