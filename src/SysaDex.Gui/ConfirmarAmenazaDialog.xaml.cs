@@ -3,21 +3,21 @@ using System.Windows;
 
 namespace SysaDex.Gui;
 
-public partial class ConfirmarAmenazaDialog : System.Windows.Window
+public partial class ConfirmarAmenazaDialog : Window
 {
     public ConfirmarAmenazaDialog(string ruta, string gravedad, string metodo, string fecha, ModoConfirmacion modo = ModoConfirmacion.Restaurar)
     {
         InitializeComponent();
         AuroraDeFondo.PonerDetras(this);
 
-        bool eliminar = modo == ModoConfirmacion.Excluir;
-        Title = eliminar
+        bool excluir = modo == ModoConfirmacion.Excluir;
+        Title = excluir
             ? "SysaDex — Excluir una amenaza detectada"
             : "SysaDex — Restaurar una amenaza detectada";
-        TextoTitulo.Text = eliminar
+        TextoTitulo.Text = excluir
             ? "Vas a excluir una amenaza detectada"
             : "Vas a restaurar una amenaza detectada";
-        BotonRestaurar.Content = eliminar ? "Excluir" : "Restaurar";
+        BotonRestaurar.Content = excluir ? "Excluir" : "Restaurar";
         TextoArchivo.Text = ruta;
 
         var detalle = new List<string>();
@@ -26,10 +26,10 @@ public partial class ConfirmarAmenazaDialog : System.Windows.Window
         if (!string.IsNullOrWhiteSpace(fecha)) detalle.Add("Fecha: " + fecha);
         TextoDetalle.Text = detalle.Count == 0 ? "" : string.Join("  ·  ", detalle);
 
-        TextoAviso.Text = eliminar
+        TextoAviso.Text = excluir
             ? "SysaDex ya detectó como amenaza, en tu cuenta, al menos un archivo que esta exclusión cubre. Si la añades, dejará de vigilarlo y, si es un virus, puede dañar tu equipo y tus datos. Esta decisión queda registrada en el historial de tu cuenta, con tu usuario, la fecha y el equipo, y te avisaremos por correo. Añádela solo si estás seguro de que es legítimo."
             : "SysaDex detectó este archivo como una amenaza y lo envió a cuarentena. Al restaurarlo vuelve a su lugar y SysaDex dejará de vigilarlo (se agrega a las exclusiones de tu cuenta). Si es un virus, puede dañar tu equipo y tus datos. Esta decisión queda registrada en el historial de tu cuenta, con tu usuario, la fecha y el equipo. Restáuralo solo si estás seguro de que es legítimo.";
-        TextoCasilla.Text = eliminar
+        TextoCasilla.Text = excluir
             ? "Entiendo que SysaDex ya detectó como amenaza lo que esto cubre y decido excluirlo bajo mi responsabilidad."
             : "Entiendo que SysaDex lo detectó como amenaza y decido restaurarlo bajo mi responsabilidad.";
     }
