@@ -40,9 +40,9 @@ public partial class AuthWindow : Window, IDisposable
     private string _segundoFactor = "";
     private string _correoRecuperacionAnterior = "";
     private int _fallosDeLogin;
-    private readonly SysaDex.Gui.Ipc.AgenteIpcClient? _agente;
+    private readonly AgenteIpcClient? _agente;
     private readonly FrameworkElement[] _vistas;
-    private readonly Auth.AuthClient _auth = new(Auth.ConfiguracionBackend.ObtenerUrlBase());
+    private readonly AuthClient _auth = new(ConfiguracionBackend.ObtenerUrlBase());
     private bool _ocupado;
     private DispatcherTimer? _sondeo;
     private bool _consultando;
@@ -56,7 +56,7 @@ public partial class AuthWindow : Window, IDisposable
     /// solicitar la unión de este equipo a la red de estaciones. Null deja oculto el
     /// acceso al panel de unión.
     /// </summary>
-    public AuthWindow(SysaDex.Gui.Ipc.AgenteIpcClient? agente = null, bool ofrecerUnirse = false, bool yaEsperando = false)
+    public AuthWindow(AgenteIpcClient? agente = null, bool ofrecerUnirse = false, bool yaEsperando = false)
     {
         InitializeComponent();
         EscalaDeTexto.Aplicar(this);
@@ -427,7 +427,7 @@ public partial class AuthWindow : Window, IDisposable
             return;
         }
 
-        if (!SysaDex.Gui.Ipc.ValidacionEstacion.TryNormalizarCodigo(UnirseCodigo.Text, out _))
+        if (!ValidacionEstacion.TryNormalizarCodigo(UnirseCodigo.Text, out _))
         {
             Mostrar(UnirseAviso, "Escribe el código completo: 4 caracteres, un guion y 8 más (por ejemplo ABCD-EFGH2345).");
             return;
@@ -504,7 +504,7 @@ public partial class AuthWindow : Window, IDisposable
                         _sondeo?.Stop();
                         UnirsePanelEspera.Visibility = Visibility.Collapsed;
                         UnirsePanelCodigo.Visibility = Visibility.Visible;
-                        Mostrar(UnirseAviso, SysaDex.Gui.Ipc.AgenteIpcClient.MensajeDeUnionFallida(union.Fase, union.Codigo));
+                        Mostrar(UnirseAviso, AgenteIpcClient.MensajeDeUnionFallida(union.Fase, union.Codigo));
                         UnirseCodigo.Focus();
                         return;
                 }
@@ -767,7 +767,7 @@ public partial class AuthWindow : Window, IDisposable
         }
         Ocupar(true, LoginBoton, "Conectando…", "Ingresar", LoginAviso, LoginCorreo, LoginClave, LoginRecordar);
         var res = await _auth.IniciarSesionAsync(correo, clave);
-        _fallosDeLogin = SysaDex.Gui.Nucleo.TextosAcceso.FallosTrasIntento(_fallosDeLogin, res.Codigo);
+        _fallosDeLogin = TextosAcceso.FallosTrasIntento(_fallosDeLogin, res.Codigo);
         if (res.Exito)
         {
             CompletarInicioDeSesion(res);
@@ -784,10 +784,10 @@ public partial class AuthWindow : Window, IDisposable
             EmpezarSegundoFactor();
             return;
         }
-        Mostrar(LoginAviso, SysaDex.Gui.Nucleo.TextosAcceso.MensajeDeLoginFallido(res.Mensaje, res.Codigo, _fallosDeLogin));
+        Mostrar(LoginAviso, TextosAcceso.MensajeDeLoginFallido(res.Mensaje, res.Codigo, _fallosDeLogin));
     }
 
-    private void CompletarInicioDeSesion(Auth.ResultadoLogin resultado)
+    private void CompletarInicioDeSesion(ResultadoLogin resultado)
     {
         AccessTokenObtenido = resultado.AccessToken;
         RefreshTokenObtenido = resultado.RefreshToken;
