@@ -155,7 +155,7 @@ public partial class App : Application
     {
         Registro.Escribir("error sin controlar: " + e.Exception);
         e.Handled = true;
-        if (MainWindow is SysaDex.Gui.MainWindow principal)
+        if (MainWindow is MainWindow principal)
         {
             principal.MostrarFalloDelPanelActual();
         }
