@@ -62,8 +62,8 @@ public partial class ReauthDialog : Window
 
     private async Task PrepararPrimerPasoAsync()
     {
-        var r = await _reauth.PreguntarPrimerPasoAsync(_accion);
-        _paso = r.Paso;
+        var primerPaso = await _reauth.PreguntarPrimerPasoAsync(_accion);
+        _paso = primerPaso.Paso;
 
         switch (_paso)
         {
@@ -89,7 +89,7 @@ public partial class ReauthDialog : Window
 
             default:
                 // Cuenta recién hecha que aún no cambia su contraseña, o error.
-                MostrarError(r.Mensaje ?? "No se pudo iniciar la verificación.");
+                MostrarError(primerPaso.Mensaje ?? "No se pudo iniciar la verificación.");
                 break;
         }
     }
@@ -116,18 +116,18 @@ public partial class ReauthDialog : Window
             correo = _paso == SiguientePasoReauth.PedirCodigoCorreo ? codigo : "";
         }
 
-        var v = await _reauth.ConfirmarAsync(_accion, totp, correo);
+        var verificacion = await _reauth.ConfirmarAsync(_accion, totp, correo);
 
-        if (v.Paso == SiguientePasoReauth.NingunoExitoso)
+        if (verificacion.Paso == SiguientePasoReauth.NingunoExitoso)
         {
-            ReauthTokenObtenido = v.ReauthToken;
+            ReauthTokenObtenido = verificacion.ReauthToken;
             DialogResult = true;
             Close();
             return;
         }
 
         // Caso: "el TOTP fue aceptado, ahora correo".
-        if (_paso == SiguientePasoReauth.PedirTotp && v.Paso == SiguientePasoReauth.PedirCodigoCorreo)
+        if (_paso == SiguientePasoReauth.PedirTotp && verificacion.Paso == SiguientePasoReauth.PedirCodigoCorreo)
         {
             _totpYaAceptado = codigo;
 
@@ -150,7 +150,7 @@ public partial class ReauthDialog : Window
             return;
         }
 
-        MostrarError(v.Mensaje ?? "No se pudo verificar tu identidad.");
+        MostrarError(verificacion.Mensaje ?? "No se pudo verificar tu identidad.");
         BotonConfirmar.IsEnabled = true;
     }
 
