@@ -2197,8 +2197,8 @@ public partial class MainWindow : Window, IDisposable
 
     private async Task ActivarMfaAsync()
     {
-        var (exito, mensaje, secreto, uri) = await _mfa.ActivarAsync(CancellationToken.None);
-        _bus.Publicar(new MfaActivacionIniciada(exito, mensaje, secreto, uri));
+        var (exito, otpauth, secreto, mensaje) = await _mfa.ActivarAsync(CancellationToken.None);
+        _bus.Publicar(new MfaActivacionIniciada(exito, otpauth, secreto, mensaje));
     }
 
     private async Task ConfirmarMfaAsync(string codigoTotp)
