@@ -105,7 +105,7 @@ public partial class MainWindow : Window, IDisposable
     private readonly Dictionary<string, FrameworkElement> _vistas = new Dictionary<string, FrameworkElement>();
     private readonly CancellationTokenSource _ctsRenovacion = new CancellationTokenSource();
     private IReadOnlyList<IncidenteCuarentena> _incidentesVistos = Array.Empty<IncidenteCuarentena>();
-    private readonly AgenteIpcClient _agente = new AgenteIpcClient("SysaDexAgente", null, null);
+    private readonly AgenteIpcClient _agente = new AgenteIpcClient();
     private readonly ToleranciaAgente _toleranciaAgente = new ToleranciaAgente();
 
     internal static bool AvisoActualizacionAutomatico { get; set; } = true;
@@ -1536,7 +1536,7 @@ public partial class MainWindow : Window, IDisposable
         {
             Registro.Escribir("MainWindow: no se pudo avisar al servidor del cierre de sesión: " + ex.Message);
         }
-        SesionPersistida.Borrar(null);
+        SesionPersistida.Borrar();
         _saliendo = true;
         App.SoltarInstanciaUnica();
         Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true });
@@ -1771,7 +1771,7 @@ public partial class MainWindow : Window, IDisposable
             incidente?.RutaArchivoLocal ?? "Archivo en cuarentena",
             incidente?.NivelGravedad,
             incidente?.MetodoDeteccion,
-            incidente == null ? null : EstadoInicio.FechaYHoraLocal(incidente.FechaDeteccion, CultureInfo.CurrentCulture, null),
+            incidente == null ? null : EstadoInicio.FechaYHoraLocal(incidente.FechaDeteccion, CultureInfo.CurrentCulture),
             ModoConfirmacion.Restaurar)
         { Owner = this };
         if (confirmar.ShowDialog() != true)
@@ -2301,7 +2301,7 @@ public partial class MainWindow : Window, IDisposable
                 else
                 {
                     Registro.Escribir("MainWindow: el backend rechazó el refresh_token; la sesión guardada se borra.");
-                    SesionPersistida.Borrar(null);
+                    SesionPersistida.Borrar();
                     return;
                 }
             }
@@ -2309,9 +2309,9 @@ public partial class MainWindow : Window, IDisposable
             {
                 _token.AccessToken = resultado.AccessToken;
                 _refreshToken = resultado.RefreshToken;
-                if (SesionPersistida.Leer(null) != null)
+                if (SesionPersistida.Leer() != null)
                 {
-                    SesionPersistida.Guardar(resultado.RefreshToken, null);
+                    SesionPersistida.Guardar(resultado.RefreshToken);
                 }
                 expiraEnSegundos = resultado.ExpiraEnSegundos;
             }
