@@ -1027,8 +1027,7 @@ public partial class MainWindow : Window, IDisposable
             };
             fila.SetResourceReference(StyleProperty, "FilaTabla");
             AutomationProperties.SetName(fila, (leido ? "" : "Sin leer: ") + aviso.Titulo);
-            var capturado = aviso;
-            fila.Click += (_, _) => AbrirAviso(capturado);
+            fila.Click += (_, _) => AbrirAviso(aviso);
             _listaAvisos.Children.Add(fila);
         }
         AnadirInterruptorPromociones();
