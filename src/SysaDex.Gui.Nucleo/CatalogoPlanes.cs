@@ -2,11 +2,9 @@ using System.Collections.Generic;
 
 namespace SysaDex.Gui.Nucleo;
 
-// Capa Dominio (src/Gui/Dominio/Platform)
 // Un tramo del extra escalonado: el extra número {HastaExtra} cuesta {PrecioMensualUsd}.
 public sealed record TramoExtraCatalogo(int HastaExtra, decimal PrecioMensualUsd);
 
-// Capa Aplicación (src/Gui/Aplicacion/Central)
 // PLANES: fuente única de la vista. Acá viven el nombre, el límite de equipos, los
 // precios y la descripción de cada plan, para que la UI solo pinte lo que el núcleo le
 // entrega. Un plan no disponible figura visible pero sin compra desde acá.

@@ -148,10 +148,10 @@ public static class TextosPlanes
 
         if (e.Situacion == "activa" && TextosSuscripcion.HayCambioPedido(e, ahora))
         {
-            bool es_elegido = e.PlanProgramado.Length == 0
+            bool esElegido = e.PlanProgramado.Length == 0
                 || string.Equals(e.PlanProgramado, p.Id, StringComparison.Ordinal);
             return esElActual
-                ? new(es_elegido ? "Anular el cambio pedido" : $"Quedarme en {Nombre(p)}",
+                ? new(esElegido ? "Anular el cambio pedido" : $"Quedarme en {Nombre(p)}",
                       true, Accion.AnularCambio)
                 : string.Equals(e.PlanProgramado, p.Id, StringComparison.Ordinal)
                     ? new("Cambio pedido", false, Accion.Ninguna)
