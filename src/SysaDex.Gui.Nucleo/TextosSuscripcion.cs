@@ -417,8 +417,8 @@ public static class TextosSuscripcion
         var utc = expira.Kind == DateTimeKind.Local
             ? expira.ToUniversalTime()
             : DateTime.SpecifyKind(expira, DateTimeKind.Utc);
-        var sgt = utc.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
-        return texto.Replace(sgt, FechaLarga(utc), StringComparison.Ordinal);
+        var fechaUtc = utc.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+        return texto.Replace(fechaUtc, FechaLarga(utc), StringComparison.Ordinal);
     }
 
     /// <summary>
