@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using SysaDex.Gui.Api;
 
@@ -60,11 +59,7 @@ public sealed class RespuestasSinJsonTests
 
         public Pasarela(int estado, string cuerpo)
         {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            Url = new Uri($"http://localhost:{puerto}/");
+            Url = new Uri($"http://localhost:{EntornoServidor.PuertoLibre()}/");
             _oyente.Prefixes.Add(Url.ToString());
             _oyente.Start();
             var bytes = Encoding.UTF8.GetBytes(cuerpo);

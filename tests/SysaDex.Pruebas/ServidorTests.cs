@@ -20,13 +20,19 @@ internal sealed class EntornoServidor : IDisposable
 
     public EntornoServidor()
     {
+        Servidor = new ServidorSimulado(PuertoLibre(), TextWriter.Null);
+        Servidor.Iniciar();
+        Auth = new AuthClient(Url);
+    }
+
+    /// <summary>Un puerto de loopback que nadie escucha ahora.</summary>
+    public static int PuertoLibre()
+    {
         var libre = new TcpListener(IPAddress.Loopback, 0);
         libre.Start();
         var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
         libre.Stop();
-        Servidor = new ServidorSimulado(puerto, TextWriter.Null);
-        Servidor.Iniciar();
-        Auth = new AuthClient(Url);
+        return puerto;
     }
 
     public ServidorSimulado Servidor { get; }
